@@ -1,0 +1,703 @@
+// Stand-in for the native PdfSecureAPI library, which can't be had: the document object (open, info, metadata,
+// revisions, stamps, saver options, encryption and saving), handing on to qpdf. Contract: ../shared/NATIVE.md.
+#include "PdfSecureAPI.h"
+#include <qpdf/Buffer.hh>
+#include <qpdf/QPDFExc.hh>
+#include <qpdf/QPDFPageDocumentHelper.hh>
+#include <qpdf/QPDFPageObjectHelper.hh>
+#include <qpdf/QPDFWriter.hh>
+#include <qpdf/QUtil.hh>
+#include <openssl/opensslv.h>
+#include <algorithm>
+#include <cstdio>
+#include <set>
+
+// ---- helpers ----
+
+std::string utf8(const char16_t* s)
+{
+    std::string out;
+    if (!s)
+        return out;
+    for (; *s; ++s)
+    {
+        uint32_t c = *s;
+        if (c >= 0xD800 && c < 0xDC00 && s[1] >= 0xDC00 && s[1] < 0xE000)
+            c = 0x10000 + ((c - 0xD800) << 10) + (*++s - 0xDC00);
+        out += QUtil::toUTF8(c);
+    }
+    return out;
+}
+
+const char16_t* retString(std::u16string& ret, const std::string& value)
+{
+    if (value.empty())
+        return nullptr;
+    ret.clear();
+    for (size_t i = 0; i < value.size();)
+    {
+        unsigned char c = value[i];
+        uint32_t cp = c;
+        int n = c < 0x80 ? 1 : c < 0xE0 ? 2 : c < 0xF0 ? 3 : 4;
+        if (n > 1)
+            cp = c & (0x3F >> (n - 1));
+        for (int k = 1; k < n && i + k < value.size(); ++k)
+            cp = (cp << 6) | (value[i + k] & 0x3F);
+        i += n;
+        if (cp >= 0x10000)
+        {
+            cp -= 0x10000;
+            ret += char16_t(0xD800 + (cp >> 10));
+            ret += char16_t(0xDC00 + (cp & 0x3FF));
+        }
+        else
+            ret += char16_t(cp);
+    }
+    return ret.c_str();
+}
+
+bool fail(Doc* d, int code, const std::string& message)
+{
+    d->err = code;
+    d->msg = message;
+    return false;
+}
+
+bool ok(Doc* d)
+{
+    d->err = 0;
+    d->msg.clear();
+    return true;
+}
+
+bool readFile(const std::string& name, std::string& out, bool noCache)
+{
+    FILE* f = fopen(name.c_str(), "rb");
+    if (!f)
+        return false;
+    if (noCache)
+        setvbuf(f, nullptr, _IONBF, 0);
+    out.clear();
+    char buf[65536];
+    size_t n;
+    while ((n = fread(buf, 1, sizeof(buf), f)) > 0)
+        out.append(buf, n);
+    fclose(f);
+    return true;
+}
+
+static bool writeFile(const std::string& name, const std::string& data, bool noCache)
+{
+    FILE* f = fopen(name.c_str(), "wb");
+    if (!f)
+        return false;
+    if (noCache)
+        setvbuf(f, nullptr, _IONBF, 0);
+    bool good = fwrite(data.data(), 1, data.size(), f) == data.size();
+    return fclose(f) == 0 && good;
+}
+
+bool readStream(TPDFStreamDescriptor* sd, std::string& out)
+{
+    if (!sd || !sd->read)
+        return false;
+    out.clear();
+    uint8_t buf[65536];
+    int32_t n;
+    while ((n = sd->read(buf, sizeof(buf))) > 0)
+        out.append(reinterpret_cast<char*>(buf), n);
+    return n == 0;
+}
+
+static bool writeStream(TPDFStreamDescriptor* sd, const std::string& data)
+{
+    if (!sd || !sd->write)
+        return false;
+    for (size_t pos = 0; pos < data.size();)
+    {
+        int32_t n = int32_t(std::min<size_t>(data.size() - pos, 1 << 20));
+        if (sd->write(reinterpret_cast<const uint8_t*>(data.data() + pos), n) != n)
+            return false;
+        pos += n;
+    }
+    return true;
+}
+
+std::shared_ptr<QPDF> loadPdf(const std::string& bytes, const std::string& password, const std::string& name)
+{
+    auto q = std::make_shared<QPDF>();
+    q->setSuppressWarnings(true);
+    q->processMemoryFile(name.c_str(), bytes.data(), bytes.size(), password.c_str());
+    QPDFPageDocumentHelper(*q).getAllPages();
+    return q;
+}
+
+std::string hexString(const std::string& bytes)
+{
+    static const char* digits = "0123456789ABCDEF";
+    std::string out;
+    for (unsigned char c : bytes)
+    {
+        out += digits[c >> 4];
+        out += digits[c & 15];
+    }
+    return out;
+}
+
+static Doc* doc(void* handle)
+{
+    return static_cast<Doc*>(handle);
+}
+
+static bool requireOpen(Doc* d)
+{
+    return d->open || fail(d, E_NOT_OPEN, "no document is open");
+}
+
+// ---- object, licence, version ----
+
+static bool initialized = false;
+
+API void PdfSecureInitialize()
+{
+    initialized = true;
+}
+
+API void PdfSecureTerminate()
+{
+    initialized = false;
+}
+
+API void* PdfSecureCreateObject()
+{
+    return new Doc();
+}
+
+void endSession(Doc* d);
+
+API void PdfSecureDestroyObject(void* handle)
+{
+    endSession(doc(handle));
+    delete doc(handle);
+}
+
+// This stand-in knows no licence keys: every key is refused and the licence never becomes valid.
+API BOOL32 PdfSecureSetLicenseKeyW(const char16_t*)
+{
+    return 0;
+}
+
+API BOOL32 PdfSecureGetLicenseIsValid()
+{
+    return 0;
+}
+
+API const char16_t* PdfSecureGetProductVersionW()
+{
+    static std::u16string version;
+    return retString(version, std::string("PdfSecureAPI stand-in 1.0 (qpdf ") + QPDF::QPDFVersion() + ", " +
+                                  OPENSSL_VERSION_TEXT + ")");
+}
+
+API int32_t PdfSecureGetErrorCode(void* handle)
+{
+    return doc(handle)->err;
+}
+
+API const char16_t* PdfSecureGetErrorMessageW(void* handle)
+{
+    return retString(doc(handle)->ret, doc(handle)->msg);
+}
+
+API const PDFByteArray* PdfSecureGetPdf(void* handle)
+{
+    Doc* d = doc(handle);
+    if (d->out.empty())
+        return nullptr;
+    d->arr = {reinterpret_cast<const uint8_t*>(d->out.data()), d->out.size()};
+    return &d->arr;
+}
+
+// ---- open and close ----
+
+static void reset(Doc* d)
+{
+    d->open = false;
+    d->q.reset();
+    d->bytes.clear();
+    d->info.clear();
+    d->hasMetadata = false;
+    d->metadata.clear();
+    d->stamps.clear();
+    d->ops.clear();
+}
+
+static bool openBytes(Doc* d, std::string&& bytes, const std::string& password, const std::string& name)
+{
+    reset(d);
+    d->bytes = std::move(bytes);
+    try
+    {
+        d->q = loadPdf(d->bytes, password, name);
+    }
+    catch (QPDFExc& e)
+    {
+        reset(d);
+        if (e.getErrorCode() == qpdf_e_password)
+            return fail(d, E_WRONG_PASSWORD, "wrong password for " + name);
+        return fail(d, E_INVALID_PDF, name + " is not a readable PDF: " + e.what());
+    }
+    catch (std::exception& e)
+    {
+        reset(d);
+        return fail(d, E_INVALID_PDF, name + " is not a readable PDF: " + e.what());
+    }
+    d->password = password;
+    d->open = true;
+    return ok(d);
+}
+
+API BOOL32 PdfSecureOpenW(void* handle, const char16_t* fileName, const char16_t* password)
+{
+    Doc* d = doc(handle);
+    std::string name = utf8(fileName), bytes;
+    if (!readFile(name, bytes, d->noCache))
+    {
+        reset(d);
+        return fail(d, E_FILE_NOT_FOUND, "cannot read file " + name);
+    }
+    return openBytes(d, std::move(bytes), utf8(password), name);
+}
+
+API BOOL32 PdfSecureOpenMemW(void* handle, const uint8_t* ptr, size_t length, const char16_t* password)
+{
+    return openBytes(doc(handle), std::string(reinterpret_cast<const char*>(ptr), length), utf8(password), "memory");
+}
+
+API BOOL32 PdfSecureOpenStreamW(void* handle, TPDFStreamDescriptor* sd, const char16_t* password)
+{
+    std::string bytes;
+    if (!readStream(sd, bytes))
+        return fail(doc(handle), E_FILE_NOT_FOUND, "cannot read the input stream");
+    return openBytes(doc(handle), std::move(bytes), utf8(password), "stream");
+}
+
+API BOOL32 PdfSecureClose(void* handle)
+{
+    reset(doc(handle));
+    return ok(doc(handle));
+}
+
+API int32_t PdfSecureGetPageCount(void* handle)
+{
+    Doc* d = doc(handle);
+    if (!requireOpen(d))
+        return 0;
+    ok(d);
+    return int32_t(QPDFPageDocumentHelper(*d->q).getAllPages().size());
+}
+
+// ---- document info and metadata ----
+
+API void PdfSecureSetInfoEntryW(void* handle, const char16_t* key, const char16_t* value)
+{
+    Doc* d = doc(handle);
+    if (requireOpen(d) && key && *key)
+    {
+        d->info[utf8(key)] = utf8(value);
+        ok(d);
+    }
+}
+
+API const char16_t* PdfSecureGetInfoEntryW(void* handle, const char16_t* key)
+{
+    Doc* d = doc(handle);
+    if (!requireOpen(d))
+        return nullptr;
+    ok(d);
+    QPDFObjectHandle entry = d->q->getTrailer().getKey("/Info").getKey("/" + utf8(key));
+    if (entry.isString())
+        return retString(d->ret, entry.getUTF8Value());
+    if (entry.isName())
+        return retString(d->ret, entry.getName().substr(1));
+    return nullptr;
+}
+
+API const PDFByteArray* PdfSecureGetMetadata(void* handle)
+{
+    Doc* d = doc(handle);
+    if (!requireOpen(d))
+        return nullptr;
+    ok(d);
+    QPDFObjectHandle meta = d->q->getRoot().getKey("/Metadata");
+    if (!meta.isStream())
+        return nullptr;
+    try
+    {
+        auto buf = meta.getStreamData(qpdf_dl_all);
+        d->metadataRet.assign(reinterpret_cast<const char*>(buf->getBuffer()), buf->getSize());
+    }
+    catch (std::exception& e)
+    {
+        fail(d, E_INVALID_PDF, std::string("cannot read the metadata stream: ") + e.what());
+        return nullptr;
+    }
+    d->arr = {reinterpret_cast<const uint8_t*>(d->metadataRet.data()), d->metadataRet.size()};
+    return &d->arr;
+}
+
+static bool setMetadata(Doc* d, std::string&& xml)
+{
+    d->metadata = std::move(xml);
+    d->hasMetadata = true;
+    return ok(d);
+}
+
+API BOOL32 PdfSecureSetMetadataW(void* handle, const char16_t* srcFileName)
+{
+    Doc* d = doc(handle);
+    std::string xml, name = utf8(srcFileName);
+    if (!requireOpen(d))
+        return 0;
+    if (!readFile(name, xml, d->noCache))
+        return fail(d, E_FILE_NOT_FOUND, "cannot read metadata file " + name);
+    return setMetadata(d, std::move(xml));
+}
+
+API BOOL32 PdfSecureSetMetadataStream(void* handle, TPDFStreamDescriptor* sd)
+{
+    Doc* d = doc(handle);
+    std::string xml;
+    if (!requireOpen(d))
+        return 0;
+    if (!readStream(sd, xml))
+        return fail(d, E_FILE_NOT_FOUND, "cannot read the metadata stream");
+    return setMetadata(d, std::move(xml));
+}
+
+// ---- stamps ----
+
+static bool addStamp(Doc* d, std::string&& bytes, const std::string& name)
+{
+    if (!requireOpen(d))
+        return false;
+    try
+    {
+        if (QPDFPageDocumentHelper(*loadPdf(bytes, "", name)).getAllPages().empty())
+            return fail(d, E_INVALID_PDF, "stamp file " + name + " has no page");
+    }
+    catch (std::exception& e)
+    {
+        return fail(d, E_INVALID_PDF, "stamp file " + name + " is not a readable PDF: " + e.what());
+    }
+    d->stamps.push_back(std::move(bytes));
+    return ok(d);
+}
+
+API BOOL32 PdfSecureAddStampsW(void* handle, const char16_t* fileName)
+{
+    Doc* d = doc(handle);
+    std::string name = utf8(fileName), bytes;
+    if (!readFile(name, bytes, d->noCache))
+        return fail(d, E_FILE_NOT_FOUND, "cannot read stamp file " + name);
+    return addStamp(d, std::move(bytes), name);
+}
+
+API BOOL32 PdfSecureAddStampsMem(void* handle, const uint8_t* ptr, size_t length)
+{
+    return addStamp(doc(handle), std::string(reinterpret_cast<const char*>(ptr), length), "memory");
+}
+
+// Draws the first page of each stamp over every page of q. The stamp documents must outlive the write.
+static void applyStamps(Doc* d, QPDF& q, std::vector<std::shared_ptr<QPDF>>& keep)
+{
+    auto pages = QPDFPageDocumentHelper(q).getAllPages();
+    for (auto& bytes : d->stamps)
+    {
+        keep.push_back(loadPdf(bytes, "", "stamp"));
+        QPDFPageObjectHelper stampPage = QPDFPageDocumentHelper(*keep.back()).getAllPages().at(0);
+        QPDFObjectHandle form = q.copyForeignObject(stampPage.getFormXObjectForPage());
+        for (auto& page : pages)
+        {
+            QPDFObjectHandle resources = page.getAttribute("/Resources", true);
+            if (!resources.getKey("/XObject").isDictionary())
+                resources.replaceKey("/XObject", QPDFObjectHandle::newDictionary());
+            int suffix = 0;
+            std::string name = resources.getUniqueResourceName("/Fx", suffix);
+            resources.getKey("/XObject").replaceKey(name, form);
+            std::string content =
+                page.placeFormXObject(form, name, page.getTrimBox().getArrayAsRectangle(), true, true, true);
+            page.addPageContents(QPDFObjectHandle::newStream(&q, "q\n"), true);
+            page.addPageContents(QPDFObjectHandle::newStream(&q, "\nQ\n" + content), false);
+        }
+    }
+}
+
+// ---- revisions ----
+
+// End offsets of the revisions: after each %%EOF and its end of line. A linearized file's first-page %%EOF
+// belongs to its first revision.
+static std::vector<size_t> revisionEnds(const std::string& bytes)
+{
+    std::vector<size_t> ends;
+    for (size_t pos = bytes.find("%%EOF"); pos != std::string::npos; pos = bytes.find("%%EOF", pos + 5))
+    {
+        size_t end = pos + 5;
+        if (end < bytes.size() && bytes[end] == '\r')
+            ++end;
+        if (end < bytes.size() && bytes[end] == '\n')
+            ++end;
+        ends.push_back(end);
+    }
+    size_t head = bytes.find("obj");
+    if (ends.size() > 1 && head != std::string::npos &&
+        bytes.substr(head, 200).find("/Linearized") != std::string::npos)
+        ends.erase(ends.begin());
+    return ends;
+}
+
+int revisionOf(const std::string& bytes, size_t coveredEnd)
+{
+    auto ends = revisionEnds(bytes);
+    for (size_t i = 0; i < ends.size(); ++i)
+        if (ends[i] >= coveredEnd)
+            return int(i + 1);
+    return int(ends.size());
+}
+
+API int32_t PdfSecureGetRevisionCount(void* handle)
+{
+    Doc* d = doc(handle);
+    if (!requireOpen(d))
+        return -1;
+    ok(d);
+    return int32_t(revisionEnds(d->bytes).size());
+}
+
+static bool revision(Doc* d, int32_t index, std::string& out)
+{
+    if (!requireOpen(d))
+        return false;
+    auto ends = revisionEnds(d->bytes);
+    if (index < 0 || size_t(index) >= ends.size())
+        return fail(d, E_INDEX,
+                    "revision " + std::to_string(index) + " is out of range 0.." + std::to_string(ends.size() - 1));
+    out = d->bytes.substr(0, ends[index]);
+    return ok(d);
+}
+
+API size_t PdfSecureGetRevision(void* handle, int32_t index, uint8_t* buffer, size_t length)
+{
+    std::string rev;
+    if (!revision(doc(handle), index, rev))
+        return 0;
+    if (buffer)
+        memcpy(buffer, rev.data(), std::min(length, rev.size()));
+    return rev.size();
+}
+
+API BOOL32 PdfSecureGetRevisionFileW(void* handle, int32_t index, const char16_t* fileName)
+{
+    Doc* d = doc(handle);
+    std::string rev, name = utf8(fileName);
+    if (!revision(d, index, rev))
+        return 0;
+    return writeFile(name, rev, d->noCache) || fail(d, E_WRITE, "cannot write file " + name);
+}
+
+API BOOL32 PdfSecureGetRevisionStream(void* handle, int32_t index, TPDFStreamDescriptor* sd)
+{
+    Doc* d = doc(handle);
+    std::string rev;
+    if (!revision(d, index, rev))
+        return 0;
+    return writeStream(sd, rev) || fail(d, E_WRITE, "cannot write to the output stream");
+}
+
+// ---- saving ----
+
+// An incremental update: the objects of q that differ from the opened document or are new, appended after the
+// opened bytes with an xref section and a trailer that points back to the previous one.
+static std::string incrementalUpdate(Doc* d, QPDF& q)
+{
+    std::string out = d->bytes;
+    if (out.empty() || out.back() != '\n')
+        out += '\n';
+    int maxOriginal = int(d->q->getObjectCount());
+    std::map<int, std::pair<int, size_t>> offsets;
+    auto unparse = [](QPDFObjectHandle o) -> std::string {
+        if (!o.isStream())
+            return o.unparseResolved();
+        auto raw = o.getRawStreamData();
+        QPDFObjectHandle dict = o.getDict().shallowCopy();
+        dict.replaceKey("/Length", QPDFObjectHandle::newInteger(int64_t(raw->getSize())));
+        return dict.unparse() + "\nstream\n" +
+            std::string(reinterpret_cast<const char*>(raw->getBuffer()), raw->getSize()) + "\nendstream";
+    };
+    int size = maxOriginal + 1;
+    for (auto& o : q.getAllObjects())
+    {
+        QPDFObjGen og = o.getObjGen();
+        std::string body = unparse(o);
+        size = std::max(size, og.getObj() + 1);
+        if (og.getObj() <= maxOriginal)
+        {
+            QPDFObjectHandle before = d->q->getObjectByObjGen(og);
+            if (!before.isNull() && unparse(before) == body)
+                continue;
+        }
+        offsets[og.getObj()] = {og.getGen(), out.size()};
+        out += std::to_string(og.getObj()) + " " + std::to_string(og.getGen()) + " obj\n" + body + "\nendobj\n";
+    }
+    size_t xref = out.size();
+    out += "xref\n";
+    for (auto& [num, entry] : offsets)
+    {
+        char line[32];
+        snprintf(line, sizeof(line), "%010zu %05d n \n", entry.second, entry.first);
+        out += std::to_string(num) + " 1\n" + line;
+    }
+    QPDFObjectHandle trailer = QPDFObjectHandle::newDictionary();
+    trailer.replaceKey("/Size", QPDFObjectHandle::newInteger(size));
+    for (const char* key : {"/Root", "/Info", "/ID"})
+        if (q.getTrailer().hasKey(key))
+            trailer.replaceKey(key, q.getTrailer().getKey(key));
+    size_t start = d->bytes.rfind("startxref");
+    trailer.replaceKey("/Prev",
+                       QPDFObjectHandle::newInteger(start == std::string::npos ? 0 : atoll(&d->bytes[start + 9])));
+    out += "trailer\n" + trailer.unparse() + "\nstartxref\n" + std::to_string(xref) + "\n%%EOF\n";
+    return out;
+}
+
+static bool saveDocument(Doc* d, const char16_t* userPwd, const char16_t* ownerPwd, int32_t permissions,
+                         int32_t keyLength, const char16_t* strF, const char16_t* stmF)
+{
+    if (!requireOpen(d))
+        return false;
+    std::string user = utf8(userPwd), owner = utf8(ownerPwd);
+    bool encrypt = !user.empty() || !owner.empty() || d->forceEncryption;
+    bool prepared = !d->ops.empty() && d->ops.front().kind == OP_SIGN_PREPARED;
+    std::vector<std::shared_ptr<QPDF>> keep;
+    try
+    {
+        if (prepared)
+        {
+            // the opened bytes as they are, the placeholder filled in
+            d->out = d->bytes;
+            return finishSignatures(d, d->out) && ok(d);
+        }
+        auto q = loadPdf(d->bytes, d->password, "document");
+        bool incremental = d->forceSignature || d->forceIncremental || hasSignedField(*q);
+        if (incremental && (encrypt || q->isEncrypted()))
+            return fail(d, E_UNSUPPORTED, "an incremental update of an encrypted document can't be written");
+        for (auto& [key, value] : d->info)
+        {
+            QPDFObjectHandle infoDict = q->getTrailer().getKey("/Info");
+            if (!infoDict.isDictionary())
+            {
+                infoDict = q->makeIndirectObject(QPDFObjectHandle::newDictionary());
+                q->getTrailer().replaceKey("/Info", infoDict);
+            }
+            infoDict.replaceKey("/" + key, QPDFObjectHandle::newUnicodeString(value));
+        }
+        if (d->hasMetadata)
+        {
+            QPDFObjectHandle meta = QPDFObjectHandle::newStream(q.get(), d->metadata);
+            meta.getDict().replaceKey("/Type", QPDFObjectHandle::newName("/Metadata"));
+            meta.getDict().replaceKey("/Subtype", QPDFObjectHandle::newName("/XML"));
+            q->getRoot().replaceKey("/Metadata", meta);
+        }
+        applyStamps(d, *q, keep);
+        std::vector<QPDFObjectHandle> newSigs;
+        if (!applySignatureOps(d, *q, newSigs))
+            return false;
+        if (d->removeLegacyStamps)
+            makeLegacyAppearances(*q);
+        if (incremental)
+            d->out = incrementalUpdate(d, *q);
+        else
+        {
+            QPDFWriter w(*q);
+            w.setOutputMemory();
+            if (!newSigs.empty())
+                w.setObjectStreamMode(qpdf_o_disable);
+            if (d->linearize || d->autoLinearize)
+                w.setLinearization(true);
+            if (!encrypt)
+                w.setPreserveEncryption(false);
+            else
+            {
+                auto bit = [&](int n) { return (permissions & (1 << (n - 1))) != 0; };
+                bool crypt = utf8(strF) == "Crypt" || utf8(stmF) == "Crypt";
+                qpdf_r3_print_e print = !bit(3) ? qpdf_r3p_none : bit(12) ? qpdf_r3p_full : qpdf_r3p_low;
+                if (crypt)
+                    w.setR4EncryptionParametersInsecure(user.c_str(), owner.c_str(), bit(10), bit(5), bit(11), bit(6),
+                                                        bit(9), bit(4), print, true, false);
+                else if (keyLength > 40)
+                    w.setR3EncryptionParametersInsecure(user.c_str(), owner.c_str(), bit(10), bit(5), bit(11), bit(6),
+                                                        bit(9), bit(4), print);
+                else
+                    w.setR2EncryptionParametersInsecure(user.c_str(), owner.c_str(), bit(3), bit(4), bit(5), bit(6));
+            }
+            w.write();
+            auto buf = w.getBufferSharedPointer();
+            d->out.assign(reinterpret_cast<const char*>(buf->getBuffer()), buf->getSize());
+        }
+        if (!finishSignatures(d, d->out))
+            return false;
+    }
+    catch (std::exception& e)
+    {
+        d->out.clear();
+        return fail(d, E_WRITE, std::string("cannot write the document: ") + e.what());
+    }
+    d->ops.clear();
+    return ok(d);
+}
+
+API BOOL32 PdfSecureSaveAsW(void* handle, const char16_t* fileName, const char16_t* userPwd, const char16_t* ownerPwd,
+                            int32_t permissions, int32_t keyLength, const char16_t* strF, const char16_t* stmF)
+{
+    Doc* d = doc(handle);
+    std::string name = utf8(fileName);
+    if (!saveDocument(d, userPwd, ownerPwd, permissions, keyLength, strF, stmF))
+        return 0;
+    return writeFile(name, d->out, d->noCache) || fail(d, E_WRITE, "cannot write file " + name);
+}
+
+API BOOL32 PdfSecureSaveInMemoryW(void* handle, const char16_t* userPwd, const char16_t* ownerPwd, int32_t permissions,
+                                  int32_t keyLength, const char16_t* strF, const char16_t* stmF)
+{
+    return saveDocument(doc(handle), userPwd, ownerPwd, permissions, keyLength, strF, stmF);
+}
+
+API BOOL32 PdfSecureSaveAsStreamW(void* handle, TPDFStreamDescriptor* sd, const char16_t* userPwd,
+                                  const char16_t* ownerPwd, int32_t permissions, int32_t keyLength,
+                                  const char16_t* strF, const char16_t* stmF)
+{
+    Doc* d = doc(handle);
+    if (!saveDocument(d, userPwd, ownerPwd, permissions, keyLength, strF, stmF))
+        return 0;
+    return writeStream(sd, d->out) || fail(d, E_WRITE, "cannot write to the output stream");
+}
+
+// ---- saver options ----
+
+#define OPTION(Name, field)                                                                                            \
+    API BOOL32 PdfSecureGet##Name(void* handle)                                                                        \
+    {                                                                                                                  \
+        return doc(handle)->field;                                                                                     \
+    }                                                                                                                  \
+    API void PdfSecureSet##Name(void* handle, BOOL32 value)                                                            \
+    {                                                                                                                  \
+        doc(handle)->field = value != 0;                                                                               \
+    }
+
+OPTION(NoCache, noCache)
+OPTION(NoDSS, noDSS)
+OPTION(ForceEncryption, forceEncryption)
+OPTION(ForceSignature, forceSignature)
+OPTION(ForceIncrementalUpdate, forceIncremental)
+OPTION(Linearize, linearize)
+OPTION(AutoLinearize, autoLinearize)
+OPTION(RemoveLegacyStamps, removeLegacyStamps)
