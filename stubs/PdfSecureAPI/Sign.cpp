@@ -1015,3 +1015,30 @@ void makeLegacyAppearances(QPDF& q)
         setAppearance(q, f.widget, s);
     }
 }
+
+API BOOL32 PdfSecureAddTimeStampSignature(void* handle, void* signature)
+{
+    if (sig(signature)->timeStampURL.empty())
+        return fail(doc(handle), E_ARGUMENT, "no time-stamp server: TimeStampURL is not set");
+    return addSigning(doc(handle), sig(signature), OP_TIMESTAMP, 0, false);
+}
+
+// Records the certificates of a signature of the opened document and their CRLs for the DSS of the next save.
+API BOOL32 PdfSecureAddValidationInformation(void* handle, void* signature)
+{
+    Doc* d = doc(handle);
+    if (!requireOpen(d))
+        return 0;
+    CMS_ContentInfo* cms = parseCms(sig(signature)->contents);
+    auto signer = std::make_shared<Signer>();
+    signer->cert = signerCert(cms);
+    STACK_OF(X509)* certs = cms ? CMS_get1_certs(cms) : nullptr;
+    signer->chain = signer->cert ? buildChain(signer->cert, certs) : nullptr;
+    sk_X509_pop_free(certs, X509_free);
+    CMS_ContentInfo_free(cms);
+    if (!signer->cert)
+        return fail(d, E_SIGNATURE, "field " + sig(signature)->fieldName + " holds no signature with a certificate");
+    if (!d->noDSS)
+        d->ops.push_back({OP_VALIDATION_INFO, *sig(signature), 0, signer});
+    return ok(d);
+}
