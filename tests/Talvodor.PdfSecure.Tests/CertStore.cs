@@ -8,7 +8,7 @@ namespace Talvodor.PdfSecure.Tests
 public static class CertStore
 {
     [DllImport("libc")]
-    private static extern int setenv(string name, string value, int overwrite);
+    public static extern int setenv(string name, string value, int overwrite);
 
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "pdfsecure-store-" + Environment.ProcessId);
     public static readonly int TsaPort = 20000 + Environment.ProcessId % 20000;
