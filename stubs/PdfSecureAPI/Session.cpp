@@ -1,6 +1,7 @@
 // Stand-in for the native PdfSecureAPI library, which can't be had: sessions on a PKCS#11 token, reached through
 // OpenSSL's pkcs11 engine (libp11). The provider string is "<PKCS#11 module path>;<token label or slot>;<PIN>".
 // Contract: ../shared/NATIVE.md.
+#define OPENSSL_SUPPRESS_DEPRECATED // the pkcs11 engine is reached through the ENGINE API
 #include "PdfSecureAPI.h"
 #include <openssl/engine.h>
 #include <algorithm>
