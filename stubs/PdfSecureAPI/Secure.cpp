@@ -584,7 +584,10 @@ static bool saveDocument(Doc* d, const char16_t* userPwd, const char16_t* ownerP
         {
             // the opened bytes as they are, the placeholder filled in
             d->out = d->bytes;
-            return finishSignatures(d, d->out) && ok(d);
+            if (finishSignatures(d, d->out))
+                return ok(d);
+            d->out.clear();
+            return false;
         }
         auto q = loadPdf(d->bytes, d->password, "document");
         bool incremental = d->forceSignature || d->forceIncremental || hasSignedField(*q);
@@ -644,7 +647,10 @@ static bool saveDocument(Doc* d, const char16_t* userPwd, const char16_t* ownerP
             d->out.assign(reinterpret_cast<const char*>(buf->getBuffer()), buf->getSize());
         }
         if (!finishSignatures(d, d->out))
+        {
+            d->out.clear();
             return false;
+        }
     }
     catch (std::exception& e)
     {
