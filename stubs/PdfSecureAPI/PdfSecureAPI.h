@@ -125,6 +125,11 @@ std::string utf8(const char16_t* s);
 const char16_t* retString(std::u16string& ret, const std::string& value);
 bool fail(Doc* d, int code, const std::string& message);
 bool ok(Doc* d);
+bool requireOpen(Doc* d);
+inline Doc* doc(void* handle)
+{
+    return static_cast<Doc*>(handle);
+}
 bool readFile(const std::string& name, std::string& out, bool noCache);
 bool readStream(TPDFStreamDescriptor* sd, std::string& out);
 std::shared_ptr<QPDF> loadPdf(const std::string& bytes, const std::string& password, const std::string& name);

@@ -144,12 +144,7 @@ std::string hexString(const std::string& bytes)
     return out;
 }
 
-static Doc* doc(void* handle)
-{
-    return static_cast<Doc*>(handle);
-}
-
-static bool requireOpen(Doc* d)
+bool requireOpen(Doc* d)
 {
     return d->open || fail(d, E_NOT_OPEN, "no document is open");
 }

@@ -25,11 +25,6 @@ struct Session
     }
 };
 
-static Doc* doc(void* handle)
-{
-    return static_cast<Doc*>(handle);
-}
-
 // A PKCS#11 URI for an object of the session's token, by label when one is given.
 static std::string uri(const Session& s, const std::string& label, const char* type)
 {

@@ -59,11 +59,6 @@ bool hasSignedField(QPDF& q)
     return false;
 }
 
-static Doc* doc(void* handle)
-{
-    return static_cast<Doc*>(handle);
-}
-
 static QPDFObjectHandle name(const std::string& n)
 {
     return QPDFObjectHandle::newName("/" + n);
@@ -588,12 +583,9 @@ static void addSignerToDSS(QPDF& q, const Signer& signer, bool crls)
         addToDSS(q, "/CRLs", chainCrls(signer));
 }
 
-bool hasSigningOp(Doc* d)
+static bool writesSignature(const Op& op)
 {
-    for (auto& op : d->ops)
-        if (op.kind != OP_ADD_FIELD && op.kind != OP_REMOVE_FIELD && op.kind != OP_VALIDATION_INFO)
-            return true;
-    return false;
+    return op.kind != OP_ADD_FIELD && op.kind != OP_REMOVE_FIELD && op.kind != OP_VALIDATION_INFO;
 }
 
 bool applySignatureOps(Doc* d, QPDF& q, std::vector<QPDFObjectHandle>& newSigs)
@@ -694,7 +686,7 @@ bool finishSignatures(Doc* d, std::string& out)
 {
     for (auto& op : d->ops)
     {
-        if (op.kind == OP_ADD_FIELD || op.kind == OP_REMOVE_FIELD || op.kind == OP_VALIDATION_INFO)
+        if (!writesSignature(op))
             continue;
         long long* br = op.sig.byteRange;
         if (op.kind != OP_SIGN_PREPARED)
@@ -831,9 +823,26 @@ static Sig* sig(void* handle)
     return static_cast<Sig*>(handle);
 }
 
-static bool requireOpen(Doc* d)
+// An empty signature field of that name is in the opened document; else the error.
+static bool emptyFieldExists(Doc* d, const std::string& fieldName)
 {
-    return d->open || fail(d, E_NOT_OPEN, "no document is open");
+    auto fields = signatureFields(*d->q);
+    SigField* f = findField(fields, fieldName);
+    return (f && !f->field.getKey("/V").isDictionary()) ||
+        fail(d, E_FIELD, "no empty signature field named " + fieldName);
+}
+
+// A new field goes on an existing page, under a name no field has (a free one when none is given).
+static bool newField(Doc* d, Sig& s)
+{
+    auto fields = signatureFields(*d->q);
+    if (s.pageNo < 1 || s.pageNo > int(QPDFPageDocumentHelper(*d->q).getAllPages().size()))
+        return fail(d, E_ARGUMENT, "page " + std::to_string(s.pageNo) + " does not exist");
+    if (s.fieldName.empty())
+        s.fieldName = freeFieldName(d);
+    else if (findField(fields, s.fieldName))
+        return fail(d, E_FIELD, "a field named " + s.fieldName + " exists already");
+    return true;
 }
 
 // Records a new signature to be written by the next save; the certificate is chosen now.
@@ -841,28 +850,13 @@ static BOOL32 addSigning(Doc* d, Sig* s, OpKind kind, int docMdp, bool needsSign
 {
     if (!requireOpen(d))
         return 0;
-    if (hasSigningOp(d))
+    if (std::any_of(d->ops.begin(), d->ops.end(), writesSignature))
         return fail(d, E_UNSUPPORTED, "a signature is already waiting for the next save: save first");
     Op op{kind, *s, docMdp, nullptr};
     if (needsSigner && !selectSigner(d, op.sig, op.signer))
         return 0;
-    auto fields = signatureFields(*d->q);
-    if (kind == OP_SIGN_FIELD)
-    {
-        SigField* f = findField(fields, s->fieldName);
-        if (!f || f->field.getKey("/V").isDictionary())
-            return fail(d, E_FIELD, "no empty signature field named " + s->fieldName);
-    }
-    else
-    {
-        int pages = int(QPDFPageDocumentHelper(*d->q).getAllPages().size());
-        if (s->pageNo < 1 || s->pageNo > pages)
-            return fail(d, E_ARGUMENT, "page " + std::to_string(s->pageNo) + " does not exist");
-        if (s->fieldName.empty())
-            op.sig.fieldName = freeFieldName(d);
-        else if (findField(fields, s->fieldName))
-            return fail(d, E_FIELD, "a field named " + s->fieldName + " exists already");
-    }
+    if (kind == OP_SIGN_FIELD ? !emptyFieldExists(d, s->fieldName) : !newField(d, op.sig))
+        return 0;
     if (op.signer)
         describeSigner(op.signer->cert, op.sig);
     s->issuer = op.sig.issuer, s->serialNumber = op.sig.serialNumber, s->fingerprint = op.sig.fingerprint;
@@ -898,15 +892,9 @@ API BOOL32 PdfSecureAddSignatureField(void* handle, void* signature)
     Doc* d = doc(handle);
     if (!requireOpen(d))
         return 0;
-    Sig* s = sig(signature);
-    auto fields = signatureFields(*d->q);
-    if (s->pageNo < 1 || s->pageNo > int(QPDFPageDocumentHelper(*d->q).getAllPages().size()))
-        return fail(d, E_ARGUMENT, "page " + std::to_string(s->pageNo) + " does not exist");
-    if (s->fieldName.empty())
-        s->fieldName = freeFieldName(d);
-    else if (findField(fields, s->fieldName))
-        return fail(d, E_FIELD, "a field named " + s->fieldName + " exists already");
-    d->ops.push_back({OP_ADD_FIELD, *s, 0, nullptr});
+    if (!newField(d, *sig(signature)))
+        return 0;
+    d->ops.push_back({OP_ADD_FIELD, *sig(signature), 0, nullptr});
     return ok(d);
 }
 
@@ -915,10 +903,8 @@ API BOOL32 PdfSecureRemoveSignatureField(void* handle, void* signature)
     Doc* d = doc(handle);
     if (!requireOpen(d))
         return 0;
-    auto fields = signatureFields(*d->q);
-    SigField* f = findField(fields, sig(signature)->fieldName);
-    if (!f || f->field.getKey("/V").isDictionary())
-        return fail(d, E_FIELD, "no empty signature field named " + sig(signature)->fieldName);
+    if (!emptyFieldExists(d, sig(signature)->fieldName))
+        return 0;
     d->ops.push_back({OP_REMOVE_FIELD, *sig(signature), 0, nullptr});
     return ok(d);
 }
