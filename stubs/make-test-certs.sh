@@ -5,6 +5,8 @@
 # Usage: make-test-certs.sh STORE_ROOT
 set -euo pipefail
 root=${1:?usage: make-test-certs.sh STORE_ROOT}
+mkdir -p "$root"
+root=$(cd "$root" && pwd)
 port=${PDFSECURE_TSA_PORT:-8399}
 ca=$root/ca
 mkdir -p "$ca" "$root/CurrentUser/MY" "$root/LocalMachine/MY"

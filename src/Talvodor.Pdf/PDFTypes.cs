@@ -22,7 +22,9 @@ public enum PDFErrorCode
     SignatureFailed = 10,
     NotSupported = 11,
     NetworkError = 12,
-    SessionError = 13
+    SessionError = 13,
+    /** Refused in the demo mode, which a missing licence key leaves the library in. */
+    LicenseError = 14
 }
 
 /**

@@ -1,6 +1,5 @@
 // Stand-in for the native PdfSecureAPI library, which can't be had: the shared state of the replacement.
 // It hands on to qpdf for PDF structure and encryption and to OpenSSL for certificates and CMS signatures.
-// The contract with the C# wrapper is ../shared/NATIVE.md.
 #pragma once
 #include <qpdf/QPDF.hh>
 #include <qpdf/QPDFObjectHandle.hh>
@@ -32,7 +31,17 @@ enum PDFErrorCode
     E_UNSUPPORTED = 11,
     E_NETWORK = 12,
     E_SESSION = 13,
+    E_LICENSE = 14,
 };
+
+// The demo mode, the only mode of this stand-in, which accepts no licence key: the most pages an opened document
+// may have and the most signatures a session may make.
+const int DEMO_PAGES = 10, DEMO_SIGNATURES = 10;
+
+// A null handle (after Dispose) is taken silently: the call does nothing and returns 0, false or null.
+#define IF_NULL_RETURN(handle, ...)                                                                                    \
+    if (!(handle))                                                                                                     \
+    return __VA_ARGS__
 
 struct PDFByteArray
 {
@@ -126,6 +135,7 @@ const char16_t* retString(std::u16string& ret, const std::string& value);
 bool fail(Doc* d, int code, const std::string& message);
 bool ok(Doc* d);
 bool requireOpen(Doc* d);
+bool requireOpen(Doc* d, void* signature);
 inline Doc* doc(void* handle)
 {
     return static_cast<Doc*>(handle);

@@ -1,5 +1,5 @@
 // Stand-in for the native PdfSecureAPI library, which can't be had: the document object (open, info, metadata,
-// revisions, stamps, saver options, encryption and saving), handing on to qpdf. Contract: ../shared/NATIVE.md.
+// revisions, stamps, saver options, encryption and saving), handing on to qpdf.
 #include "PdfSecureAPI.h"
 #include <qpdf/Buffer.hh>
 #include <qpdf/QPDFExc.hh>
@@ -8,6 +8,7 @@
 #include <qpdf/QPDFWriter.hh>
 #include <qpdf/QUtil.hh>
 #include <openssl/opensslv.h>
+#include <openssl/rand.h>
 #include <algorithm>
 #include <cstdio>
 #include <set>
@@ -146,7 +147,12 @@ std::string hexString(const std::string& bytes)
 
 bool requireOpen(Doc* d)
 {
-    return d->open || fail(d, E_NOT_OPEN, "no document is open");
+    return d && (d->open || fail(d, E_NOT_OPEN, "no document is open"));
+}
+
+bool requireOpen(Doc* d, void* signature)
+{
+    return signature && requireOpen(d);
 }
 
 // ---- object, licence, version ----
@@ -172,6 +178,7 @@ void endSession(Doc* d);
 
 API void PdfSecureDestroyObject(void* handle)
 {
+    IF_NULL_RETURN(handle);
     endSession(doc(handle));
     delete doc(handle);
 }
@@ -196,18 +203,20 @@ API const char16_t* PdfSecureGetProductVersionW()
 
 API int32_t PdfSecureGetErrorCode(void* handle)
 {
+    IF_NULL_RETURN(handle, 0);
     return doc(handle)->err;
 }
 
 API const char16_t* PdfSecureGetErrorMessageW(void* handle)
 {
+    IF_NULL_RETURN(handle, nullptr);
     return retString(doc(handle)->ret, doc(handle)->msg);
 }
 
 API const PDFByteArray* PdfSecureGetPdf(void* handle)
 {
     Doc* d = doc(handle);
-    if (d->out.empty())
+    if (!d || d->out.empty())
         return nullptr;
     d->arr = {reinterpret_cast<const uint8_t*>(d->out.data()), d->out.size()};
     return &d->arr;
@@ -247,6 +256,13 @@ static bool openBytes(Doc* d, std::string&& bytes, const std::string& password, 
         reset(d);
         return fail(d, E_INVALID_PDF, name + " is not a readable PDF: " + e.what());
     }
+    size_t pages = QPDFPageDocumentHelper(*d->q).getAllPages().size();
+    if (pages > size_t(DEMO_PAGES))
+    {
+        reset(d);
+        return fail(d, E_LICENSE, "demo mode: " + name + " has " + std::to_string(pages) + " pages, more than the " +
+                                      std::to_string(DEMO_PAGES) + " an opened document may have without a licence");
+    }
     d->password = password;
     d->open = true;
     return ok(d);
@@ -256,6 +272,7 @@ API BOOL32 PdfSecureOpenW(void* handle, const char16_t* fileName, const char16_t
 {
     Doc* d = doc(handle);
     std::string name = utf8(fileName), bytes;
+    IF_NULL_RETURN(d, 0);
     if (!readFile(name, bytes, d->noCache))
     {
         reset(d);
@@ -266,19 +283,25 @@ API BOOL32 PdfSecureOpenW(void* handle, const char16_t* fileName, const char16_t
 
 API BOOL32 PdfSecureOpenMemW(void* handle, const uint8_t* ptr, size_t length, const char16_t* password)
 {
+    IF_NULL_RETURN(handle, 0);
     return openBytes(doc(handle), std::string(reinterpret_cast<const char*>(ptr), length), utf8(password), "memory");
 }
 
 API BOOL32 PdfSecureOpenStreamW(void* handle, TPDFStreamDescriptor* sd, const char16_t* password)
 {
     std::string bytes;
+    IF_NULL_RETURN(handle, 0);
     if (!readStream(sd, bytes))
+    {
+        reset(doc(handle));
         return fail(doc(handle), E_FILE_NOT_FOUND, "cannot read the input stream");
+    }
     return openBytes(doc(handle), std::move(bytes), utf8(password), "stream");
 }
 
 API BOOL32 PdfSecureClose(void* handle)
 {
+    IF_NULL_RETURN(handle, 0);
     reset(doc(handle));
     return ok(doc(handle));
 }
@@ -393,6 +416,7 @@ API BOOL32 PdfSecureAddStampsW(void* handle, const char16_t* fileName)
 {
     Doc* d = doc(handle);
     std::string name = utf8(fileName), bytes;
+    IF_NULL_RETURN(d, 0);
     if (!readFile(name, bytes, d->noCache))
         return fail(d, E_FILE_NOT_FOUND, "cannot read stamp file " + name);
     return addStamp(d, std::move(bytes), name);
@@ -400,6 +424,7 @@ API BOOL32 PdfSecureAddStampsW(void* handle, const char16_t* fileName)
 
 API BOOL32 PdfSecureAddStampsMem(void* handle, const uint8_t* ptr, size_t length)
 {
+    IF_NULL_RETURN(handle, 0);
     return addStamp(doc(handle), std::string(reinterpret_cast<const char*>(ptr), length), "memory");
 }
 
@@ -430,13 +455,18 @@ static void applyStamps(Doc* d, QPDF& q, std::vector<std::shared_ptr<QPDF>>& kee
 
 // ---- revisions ----
 
-// End offsets of the revisions: after each %%EOF and its end of line. A linearized file's first-page %%EOF
-// belongs to its first revision.
+// End offsets of the revisions: after each %%EOF that follows startxref and its offset, and its end of line. A
+// linearized file's first-page %%EOF belongs to its first revision.
 static std::vector<size_t> revisionEnds(const std::string& bytes)
 {
     std::vector<size_t> ends;
     for (size_t pos = bytes.find("%%EOF"); pos != std::string::npos; pos = bytes.find("%%EOF", pos + 5))
     {
+        size_t at = bytes.find_last_not_of(" \t\r\n", pos - 1), digits = bytes.find_last_not_of("0123456789", at);
+        size_t keyword = bytes.find_last_not_of(" \t\r\n", digits);
+        if (at == std::string::npos || digits == at || digits == keyword || keyword < 8 ||
+            bytes.compare(keyword - 8, 9, "startxref") != 0)
+            continue;
         size_t end = pos + 5;
         if (end < bytes.size() && bytes[end] == '\r')
             ++end;
@@ -463,6 +493,7 @@ int revisionOf(const std::string& bytes, size_t coveredEnd)
 API int32_t PdfSecureGetRevisionCount(void* handle)
 {
     Doc* d = doc(handle);
+    IF_NULL_RETURN(d, 0);
     if (!requireOpen(d))
         return -1;
     ok(d);
@@ -511,8 +542,84 @@ API BOOL32 PdfSecureGetRevisionStream(void* handle, int32_t index, TPDFStreamDes
 
 // ---- saving ----
 
+// RC4 (ISO 32000-1 7.6.2, algorithm 1), which OpenSSL 3 keeps only in its legacy provider.
+static std::string rc4(const std::string& key, std::string data)
+{
+    unsigned char st[256];
+    for (int i = 0; i < 256; ++i)
+        st[i] = (unsigned char)i;
+    for (int i = 0, j = 0; i < 256; ++i)
+    {
+        j = (j + st[i] + (unsigned char)key[i % key.size()]) & 255;
+        std::swap(st[i], st[j]);
+    }
+    for (size_t n = 0, i = 0, j = 0; n < data.size(); ++n)
+    {
+        i = (i + 1) & 255;
+        j = (j + st[i]) & 255;
+        std::swap(st[i], st[j]);
+        data[n] ^= st[(st[i] + st[j]) & 255];
+    }
+    return data;
+}
+
+// A string or the data of a stream of object og of an encrypted document, encrypted with that object's key: RC4, or
+// AES-CBC with a random initialization vector in front.
+static std::string encryptData(QPDF& q, QPDFObjGen og, const std::string& data, bool stream)
+{
+    int R, P, V;
+    QPDF::encryption_method_e streams, strings, file;
+    q.isEncrypted(R, P, V, streams, strings, file);
+    QPDF::encryption_method_e method = V < 4 ? QPDF::e_rc4 : stream ? streams : strings;
+    if (method == QPDF::e_none)
+        return data;
+    std::string key =
+        QPDF::compute_data_key(q.getEncryptionKey(), og.getObj(), og.getGen(), method != QPDF::e_rc4, V, R);
+    if (method == QPDF::e_rc4)
+        return rc4(key, data);
+    unsigned char iv[16];
+    RAND_bytes(iv, sizeof(iv));
+    std::string out(reinterpret_cast<char*>(iv), 16);
+    out.resize(16 + data.size() + 16);
+    EVP_CIPHER_CTX* ctx = EVP_CIPHER_CTX_new();
+    int n = 0, last = 0;
+    EVP_EncryptInit_ex(ctx, key.size() == 32 ? EVP_aes_256_cbc() : EVP_aes_128_cbc(), nullptr,
+                       reinterpret_cast<const unsigned char*>(key.data()), iv);
+    EVP_EncryptUpdate(ctx, reinterpret_cast<unsigned char*>(&out[16]), &n,
+                      reinterpret_cast<const unsigned char*>(data.data()), int(data.size()));
+    EVP_EncryptFinal_ex(ctx, reinterpret_cast<unsigned char*>(&out[16 + n]), &last);
+    EVP_CIPHER_CTX_free(ctx);
+    out.resize(16 + n + last);
+    return out;
+}
+
+// A copy of o with its strings encrypted for object og; references stay as they are, and so does a signature's
+// /Contents.
+static QPDFObjectHandle encryptStrings(QPDF& q, QPDFObjGen og, QPDFObjectHandle o)
+{
+    QPDFObjectHandle copy = o;
+    if (o.isString())
+        copy = QPDFObjectHandle::newString(encryptData(q, og, o.getStringValue(), false));
+    else if (o.isArray())
+    {
+        copy = QPDFObjectHandle::newArray();
+        for (auto& item : o.aitems())
+            copy.appendItem(item.isIndirect() ? item : encryptStrings(q, og, item));
+    }
+    else if (o.isDictionary())
+    {
+        copy = QPDFObjectHandle::newDictionary();
+        for (auto& [key, value] : o.ditems())
+            copy.replaceKey(key, value.isIndirect() || (key == "/Contents" && o.hasKey("/ByteRange"))
+                                     ? value
+                                     : encryptStrings(q, og, value));
+    }
+    return copy;
+}
+
 // An incremental update: the objects of q that differ from the opened document or are new, appended after the
-// opened bytes with an xref section and a trailer that points back to the previous one.
+// opened bytes with an xref section and a trailer that points back to the previous one; the opened bytes as they
+// are when no object changed. An encrypted document's objects are written encrypted with its own key.
 static std::string incrementalUpdate(Doc* d, QPDF& q)
 {
     std::string out = d->bytes;
@@ -520,30 +627,36 @@ static std::string incrementalUpdate(Doc* d, QPDF& q)
         out += '\n';
     int maxOriginal = int(d->q->getObjectCount());
     std::map<int, std::pair<int, size_t>> offsets;
-    auto unparse = [](QPDFObjectHandle o) -> std::string {
+    auto unparse = [&q](QPDFObjectHandle o, bool encrypt) -> std::string {
+        QPDFObjGen og = o.getObjGen();
         if (!o.isStream())
-            return o.unparseResolved();
+            return encrypt ? encryptStrings(q, og, o).unparse() : o.unparseResolved();
         auto raw = o.getRawStreamData();
-        QPDFObjectHandle dict = o.getDict().shallowCopy();
-        dict.replaceKey("/Length", QPDFObjectHandle::newInteger(int64_t(raw->getSize())));
-        return dict.unparse() + "\nstream\n" +
-            std::string(reinterpret_cast<const char*>(raw->getBuffer()), raw->getSize()) + "\nendstream";
+        std::string data(reinterpret_cast<const char*>(raw->getBuffer()), raw->getSize());
+        QPDFObjectHandle dict = encrypt ? encryptStrings(q, og, o.getDict()) : o.getDict().shallowCopy();
+        if (encrypt)
+            data = encryptData(q, og, data, true);
+        dict.replaceKey("/Length", QPDFObjectHandle::newInteger(int64_t(data.size())));
+        return dict.unparse() + "\nstream\n" + data + "\nendstream";
     };
     int size = maxOriginal + 1;
     for (auto& o : q.getAllObjects())
     {
         QPDFObjGen og = o.getObjGen();
-        std::string body = unparse(o);
+        std::string body = unparse(o, false);
         size = std::max(size, og.getObj() + 1);
         if (og.getObj() <= maxOriginal)
         {
             QPDFObjectHandle before = d->q->getObjectByObjGen(og);
-            if (!before.isNull() && unparse(before) == body)
+            if (!before.isNull() && unparse(before, false) == body)
                 continue;
         }
         offsets[og.getObj()] = {og.getGen(), out.size()};
-        out += std::to_string(og.getObj()) + " " + std::to_string(og.getGen()) + " obj\n" + body + "\nendobj\n";
+        out += std::to_string(og.getObj()) + " " + std::to_string(og.getGen()) + " obj\n" +
+            (q.isEncrypted() ? unparse(o, true) : body) + "\nendobj\n";
     }
+    if (offsets.empty())
+        return d->bytes;
     size_t xref = out.size();
     out += "xref\n";
     for (auto& [num, entry] : offsets)
@@ -554,7 +667,7 @@ static std::string incrementalUpdate(Doc* d, QPDF& q)
     }
     QPDFObjectHandle trailer = QPDFObjectHandle::newDictionary();
     trailer.replaceKey("/Size", QPDFObjectHandle::newInteger(size));
-    for (const char* key : {"/Root", "/Info", "/ID"})
+    for (const char* key : {"/Root", "/Info", "/ID", "/Encrypt"})
         if (q.getTrailer().hasKey(key))
             trailer.replaceKey(key, q.getTrailer().getKey(key));
     size_t start = d->bytes.rfind("startxref");
@@ -586,8 +699,8 @@ static bool saveDocument(Doc* d, const char16_t* userPwd, const char16_t* ownerP
         }
         auto q = loadPdf(d->bytes, d->password, "document");
         bool incremental = d->forceSignature || d->forceIncremental || hasSignedField(*q);
-        if (incremental && (encrypt || q->isEncrypted()))
-            return fail(d, E_UNSUPPORTED, "an incremental update of an encrypted document can't be written");
+        if (incremental && encrypt && !q->isEncrypted())
+            return fail(d, E_UNSUPPORTED, "an incremental update can't encrypt a document that isn't encrypted");
         for (auto& [key, value] : d->info)
         {
             QPDFObjectHandle infoDict = q->getTrailer().getKey("/Info");
@@ -687,10 +800,11 @@ API BOOL32 PdfSecureSaveAsStreamW(void* handle, TPDFStreamDescriptor* sd, const 
 #define OPTION(Name, field)                                                                                            \
     API BOOL32 PdfSecureGet##Name(void* handle)                                                                        \
     {                                                                                                                  \
-        return doc(handle)->field;                                                                                     \
+        return handle && doc(handle)->field;                                                                           \
     }                                                                                                                  \
     API void PdfSecureSet##Name(void* handle, BOOL32 value)                                                            \
     {                                                                                                                  \
+        IF_NULL_RETURN(handle);                                                                                        \
         doc(handle)->field = value != 0;                                                                               \
     }
 

@@ -1,8 +1,9 @@
 // Stand-in for the native PdfSecureAPI library, which can't be had: sessions on a PKCS#11 token, reached through
-// OpenSSL's pkcs11 engine (libp11). The provider string is "<PKCS#11 module path>;<token label or slot>;<PIN>".
-// Contract: ../shared/NATIVE.md.
+// OpenSSL's pkcs11 engine, and read through the module's own PKCS#11 functions. The provider string is
+// "<PKCS#11 module path>;<token label or slot>;<PIN>".
 #define OPENSSL_SUPPRESS_DEPRECATED // the pkcs11 engine is reached through the ENGINE API
 #include "PdfSecureAPI.h"
+#include <p11-kit/pkcs11.h>
 #include <openssl/engine.h>
 #include <algorithm>
 #include <dlfcn.h>
@@ -13,10 +14,15 @@ struct Session
     std::string token;
     EVP_PKEY* key = nullptr;
     X509* cert = nullptr;
+    int signatures = 0;
+    // what the token holds: its certificates and the labels of its private keys
+    STACK_OF(X509)* certs = sk_X509_new_null();
+    std::vector<std::string> keyLabels;
     ~Session()
     {
         EVP_PKEY_free(key);
         X509_free(cert);
+        sk_X509_pop_free(certs, X509_free);
         if (engine)
         {
             ENGINE_finish(engine);
@@ -43,17 +49,65 @@ static std::string uri(const Session& s, const std::string& label, const char* t
         (label.empty() ? "" : ";object=" + escape(label)) + ";type=" + type;
 }
 
-static X509* tokenCert(Session& s, const std::string& label)
+// The values of one attribute of the token's objects of a class, through the module's functions f in session h.
+static std::vector<std::string> tokenObjects(CK_FUNCTION_LIST* f, CK_SESSION_HANDLE h, CK_OBJECT_CLASS type,
+                                             CK_ATTRIBUTE_TYPE attribute)
 {
-    struct
+    CK_ATTRIBUTE match{CKA_CLASS, &type, sizeof(type)};
+    CK_OBJECT_HANDLE objects[64];
+    CK_ULONG count = 0;
+    if (f->C_FindObjectsInit(h, &match, 1) != CKR_OK)
+        return {};
+    f->C_FindObjects(h, objects, 64, &count);
+    f->C_FindObjectsFinal(h);
+    std::vector<std::string> values;
+    for (CK_ULONG i = 0; i < count; ++i)
     {
-        const char* id;
-        X509* cert;
-    } params{nullptr, nullptr};
-    std::string id = uri(s, label, "cert");
-    params.id = id.c_str();
-    ENGINE_ctrl_cmd(s.engine, "LOAD_CERT_CTRL", 0, &params, nullptr, 1);
-    return params.cert;
+        CK_ATTRIBUTE value{attribute, nullptr, 0};
+        if (f->C_GetAttributeValue(h, objects[i], &value, 1) != CKR_OK)
+            continue;
+        values.emplace_back(value.ulValueLen, '\0');
+        value.pValue = &values.back()[0];
+        f->C_GetAttributeValue(h, objects[i], &value, 1);
+    }
+    return values;
+}
+
+// Reads the token's certificates and the labels of its private keys through the module's own functions, in a
+// PKCS#11 session of its own beside the engine's, once the engine has logged in.
+static void readToken(Session& s, const std::string& module)
+{
+    void* loaded = dlopen(module.c_str(), RTLD_NOW);
+    auto getList = loaded ? reinterpret_cast<CK_C_GetFunctionList>(dlsym(loaded, "C_GetFunctionList")) : nullptr;
+    CK_FUNCTION_LIST* f = nullptr;
+    CK_ULONG n = 0;
+    if (getList && getList(&f) == CKR_OK && f->C_GetSlotList(CK_TRUE, nullptr, &n) == CKR_OK)
+    {
+        std::vector<CK_SLOT_ID> slots(n);
+        f->C_GetSlotList(CK_TRUE, slots.data(), &n);
+        for (CK_SLOT_ID slot : slots)
+        {
+            CK_TOKEN_INFO info;
+            CK_SESSION_HANDLE h;
+            f->C_GetTokenInfo(slot, &info);
+            std::string label(reinterpret_cast<char*>(info.label), sizeof(info.label));
+            label.erase(label.find_last_not_of(' ') + 1);
+            if ((label != s.token && std::to_string(slot) != s.token) ||
+                f->C_OpenSession(slot, CKF_SERIAL_SESSION, nullptr, nullptr, &h) != CKR_OK)
+                continue;
+            for (auto& der : tokenObjects(f, h, CKO_CERTIFICATE, CKA_VALUE))
+            {
+                const unsigned char* p = reinterpret_cast<const unsigned char*>(der.data());
+                if (X509* cert = d2i_X509(nullptr, &p, long(der.size())))
+                    sk_X509_push(s.certs, cert);
+            }
+            s.keyLabels = tokenObjects(f, h, CKO_PRIVATE_KEY, CKA_LABEL);
+            f->C_CloseSession(h);
+            break;
+        }
+    }
+    if (loaded)
+        dlclose(loaded);
 }
 
 // Loads the module, logs in with the PIN and takes the token's private key (the one labelled `label`, if given).
@@ -87,6 +141,7 @@ static Session* beginSession(const std::string& provider, const std::string& lab
         error = "login to token " + s->token + " failed or it holds no private key (wrong PIN?)";
         return nullptr;
     }
+    readToken(*s, module);
     return s.release();
 }
 
@@ -94,6 +149,20 @@ void endSession(Doc* d)
 {
     delete d->session;
     d->session = nullptr;
+}
+
+// The label of a key of the session's token, for messages: the one asked for, else the one of the matching key.
+static std::string keyLabel(Session& s, const std::string& asked, EVP_PKEY* key)
+{
+    for (size_t i = 0; asked.empty() && i < s.keyLabels.size(); ++i)
+    {
+        EVP_PKEY* k = ENGINE_load_private_key(s.engine, uri(s, s.keyLabels[i], "private").c_str(), nullptr, nullptr);
+        bool same = k && EVP_PKEY_eq(k, key) == 1;
+        EVP_PKEY_free(k);
+        if (same)
+            return s.keyLabels[i];
+    }
+    return asked;
 }
 
 // The token's key and certificate sign when a session is open or the signature names a PKCS#11 provider.
@@ -112,22 +181,35 @@ bool sessionSigner(Doc* d, const Sig& s, std::shared_ptr<Signer>& signer)
     }
     if (!session)
         return false;
+    if (!own && session->signatures >= DEMO_SIGNATURES)
+        return !fail(d, E_LICENSE, "demo mode: a session makes at most " + std::to_string(DEMO_SIGNATURES) +
+                                       " signatures without a licence");
     signer = std::make_shared<Signer>();
     signer->key = s.name.empty() || own ? session->key : ENGINE_load_private_key(session->engine, uri(*session, s.name, "private").c_str(), nullptr, nullptr);
     if (signer->key && signer->key == session->key)
         EVP_PKEY_up_ref(signer->key);
-    signer->cert = session->cert ? X509_dup(session->cert) : tokenCert(*session, s.name);
+    // the certificate given as the session's property, else the token's whose public key is the key's
+    X509* cert = session->cert;
+    for (int i = 0; !cert && signer->key && i < sk_X509_num(session->certs); ++i)
+        if (X509_check_private_key(sk_X509_value(session->certs, i), signer->key) == 1)
+            cert = sk_X509_value(session->certs, i);
+    signer->cert = cert ? X509_dup(cert) : nullptr;
     signer->chain = sk_X509_new_null();
-    if (!signer->key || !signer->cert)
-    {
+    if (!signer->key)
+        fail(d, E_SESSION, "the token holds no private key" + (s.name.empty() ? "" : " named " + s.name));
+    else if (!signer->cert)
+        fail(d, E_CERTIFICATE, "no certificate on token " + session->token + " belongs to its key " +
+                                   keyLabel(*session, s.name, signer->key));
+    else if (!own)
+        session->signatures++;
+    if (!signer->cert)
         signer.reset();
-        fail(d, E_SESSION, "the token holds no key and certificate" + (s.name.empty() ? "" : " named " + s.name));
-    }
     return true;
 }
 
 API BOOL32 PdfSecureBeginSessionW(void* handle, const char16_t* provider)
 {
+    IF_NULL_RETURN(handle, 0);
     Doc* d = doc(handle);
     std::string error;
     endSession(d);
@@ -137,12 +219,14 @@ API BOOL32 PdfSecureBeginSessionW(void* handle, const char16_t* provider)
 
 API BOOL32 PdfSecureEndSession(void* handle)
 {
+    IF_NULL_RETURN(handle, 0);
     endSession(doc(handle));
     return ok(doc(handle));
 }
 
 API BOOL32 PdfSecureTestSession(void* handle)
 {
+    IF_NULL_RETURN(handle, 0);
     Doc* d = doc(handle);
     return d->session && d->session->key ? ok(d) : fail(d, E_SESSION, "no session is open");
 }
@@ -150,6 +234,7 @@ API BOOL32 PdfSecureTestSession(void* handle)
 // A control command of the session's engine, e.g. "PIN".
 API BOOL32 PdfSecureSetSessionPropertyStringW(void* handle, const char16_t* name, const char16_t* value)
 {
+    IF_NULL_RETURN(handle, 0);
     Doc* d = doc(handle);
     std::string key = utf8(name);
     if (!d->session)
@@ -162,6 +247,7 @@ API BOOL32 PdfSecureSetSessionPropertyStringW(void* handle, const char16_t* name
 // "Certificate": the signer's certificate (DER) for a token that holds only the key.
 API BOOL32 PdfSecureSetSessionPropertyBytesW(void* handle, const char16_t* name, const uint8_t* ptr, size_t length)
 {
+    IF_NULL_RETURN(handle, 0);
     Doc* d = doc(handle);
     std::string key = utf8(name);
     if (!d->session)

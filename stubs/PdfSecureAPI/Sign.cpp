@@ -1,5 +1,5 @@
 // Stand-in for the native PdfSecureAPI library, which can't be had: signature fields, signing, reading and
-// validating signatures, handing on to qpdf and OpenSSL's CMS functions. Contract: ../shared/NATIVE.md.
+// validating signatures, handing on to qpdf and OpenSSL's CMS functions.
 #include "PdfSecureAPI.h"
 #include <qpdf/QPDFPageDocumentHelper.hh>
 #include <qpdf/QUtil.hh>
@@ -260,29 +260,6 @@ static std::string color(int32_t rgb, const char* op)
     return buf;
 }
 
-static std::string winAnsi(const std::string& utf8)
-{
-    std::string out;
-    for (size_t i = 0; i < utf8.size(); ++i)
-    {
-        unsigned char c = utf8[i];
-        if (c < 0x80)
-            out += char(c);
-        else if ((c & 0xE0) == 0xC0 && i + 1 < utf8.size())
-        {
-            unsigned cp = ((c & 0x1F) << 6) | (utf8[++i] & 0x3F);
-            out += cp < 256 ? char(cp) : '?';
-        }
-        else if (c >= 0xC0)
-        {
-            out += '?';
-            while (i + 1 < utf8.size() && (utf8[i + 1] & 0xC0) == 0x80)
-                ++i;
-        }
-    }
-    return out;
-}
-
 static uint32_t be(const std::string& f, size_t at, int n)
 {
     uint32_t v = 0;
@@ -291,7 +268,8 @@ static uint32_t be(const std::string& f, size_t at, int n)
     return v;
 }
 
-// Advance widths (per 1000) of WinAnsi codes 32..255 in a TrueType font, from its cmap (3,1) and hmtx tables.
+// Advance widths (per 1000) of WinAnsi codes 32..255 in a TrueType font, from its cmap (3,1) and hmtx tables, by the
+// Unicode character of each code.
 static std::vector<int> trueTypeWidths(const std::string& f)
 {
     std::map<std::string, uint32_t> tables;
@@ -309,18 +287,22 @@ static std::vector<int> trueTypeWidths(const std::string& f)
         return widths;
     uint32_t segs = be(f, sub + 6, 2) / 2;
     for (uint32_t code = 32; code < 256; ++code)
-        for (uint32_t s = 0; s < segs; ++s)
+    {
+        std::u16string unicode;
+        retString(unicode, QUtil::win_ansi_to_utf8(std::string(1, char(code))));
+        for (uint32_t s = 0, u = unicode[0]; s < segs; ++s)
         {
             uint32_t end = be(f, sub + 14 + 2 * s, 2), start = be(f, sub + 16 + 2 * segs + 2 * s, 2);
-            if (code > end || code < start)
+            if (u > end || u < start)
                 continue;
             uint32_t deltaAt = sub + 16 + 4 * segs + 2 * s, rangeAt = deltaAt + 2 * segs, range = be(f, rangeAt, 2);
-            uint32_t glyph = range ? be(f, rangeAt + range + 2 * (code - start), 2) : code;
+            uint32_t glyph = range ? be(f, rangeAt + range + 2 * (u - start), 2) : u;
             glyph = (glyph + be(f, deltaAt, 2)) & 0xFFFF;
             uint32_t m = std::min(glyph, metrics - 1);
             widths[code - 32] = int(be(f, tables["hmtx"] + 4 * m, 2) * 1000 / unitsPerEm);
             break;
         }
+    }
     return widths;
 }
 
@@ -416,7 +398,8 @@ static QPDFObjectHandle appearance(QPDF& q, const Sig& s, float w, float h)
         fonts.replaceKey(key, font(q, fontName, embedded));
         y -= size;
         snprintf(buf, sizeof(buf), "BT %s %.2f Tf %.2f %.2f Td ", key.c_str(), size, std::max(s.lineWidth, 0.0f) + 3, y);
-        content += buf + color(rgb, "rg") + QPDFObjectHandle::newString(winAnsi(line)).unparse() + " Tj ET\n";
+        content += buf + color(rgb, "rg") + QPDFObjectHandle::newString(QUtil::utf8_to_win_ansi(line)).unparse() +
+            " Tj ET\n";
         y -= 3;
     }
     resources.replaceKey("/Font", fonts);
@@ -571,16 +554,35 @@ static std::string der(X509* cert)
     return out;
 }
 
-std::vector<std::string> chainCrls(const Signer& signer);
+bool chainCrls(Doc* d, const Signer& signer, const Sig& s, std::vector<std::string>& crls);
+bool timeStampToken(Doc* d, const Sig& s, const std::string& digest, std::string& token);
+static std::shared_ptr<Signer> cmsSigner(const std::string& der);
 
-static void addSignerToDSS(QPDF& q, const Signer& signer, bool crls)
+// The signer's certificate and chain into the DSS and, for a signature s given, their CRLs fetched through its proxy.
+static bool addSignerToDSS(Doc* d, QPDF& q, const Signer& signer, const Sig* s)
 {
-    std::vector<std::string> certs{der(signer.cert)};
+    std::vector<std::string> certs{der(signer.cert)}, crls;
     for (int i = 0; i < sk_X509_num(signer.chain); ++i)
         certs.push_back(der(sk_X509_value(signer.chain, i)));
     addToDSS(q, "/Certs", certs);
-    if (crls)
-        addToDSS(q, "/CRLs", chainCrls(signer));
+    if (s && !chainCrls(d, signer, *s, crls))
+        return false;
+    if (s)
+        addToDSS(q, "/CRLs", crls);
+    return true;
+}
+
+// The time-stamp authority's certificate and chain, from a token the server grants for a probe; null, with the error
+// set, when there is none.
+static std::shared_ptr<Signer> timeStampSigner(Doc* d, const Sig& s)
+{
+    std::string token;
+    if (!timeStampToken(d, s, std::string(32, '\0'), token))
+        return nullptr;
+    std::shared_ptr<Signer> signer = cmsSigner(token);
+    if (!signer)
+        fail(d, E_NETWORK, "time-stamp server " + s.timeStampURL + " sent no certificate with its token");
+    return signer;
 }
 
 static bool writesSignature(const Op& op)
@@ -606,7 +608,10 @@ bool applySignatureOps(Doc* d, QPDF& q, std::vector<QPDFObjectHandle>& newSigs)
                            field->widget.getObjGen());
         }
         else if (op.kind == OP_VALIDATION_INFO)
-            addSignerToDSS(q, *op.signer, true);
+        {
+            if (!addSignerToDSS(d, q, *op.signer, &op.sig))
+                return false;
+        }
         else
         {
             QPDFObjectHandle v = signatureDictionary(q, op.sig, op.kind == OP_TIMESTAMP);
@@ -632,8 +637,10 @@ bool applySignatureOps(Doc* d, QPDF& q, std::vector<QPDFObjectHandle>& newSigs)
                 perms.replaceKey("/DocMDP", v);
                 q.getRoot().replaceKey("/Perms", perms);
             }
+            if (op.kind == OP_TIMESTAMP && !d->noDSS && !(op.signer = timeStampSigner(d, op.sig)))
+                return false;
             if (op.signer && !d->noDSS)
-                addSignerToDSS(q, *op.signer, false);
+                addSignerToDSS(d, q, *op.signer, nullptr);
         }
     }
     return true;
@@ -641,8 +648,7 @@ bool applySignatureOps(Doc* d, QPDF& q, std::vector<QPDFObjectHandle>& newSigs)
 
 // ---- CMS ----
 
-bool timeStampToken(Doc* d, const Sig& s, const std::string& digest, std::string& token);
-bool addRevocationInfo(Doc* d, CMS_SignerInfo* si, const Signer& signer);
+bool addRevocationInfo(Doc* d, CMS_SignerInfo* si, const Signer& signer, const Sig& s);
 
 static std::string sha256(const std::string& data)
 {
@@ -656,8 +662,10 @@ static bool cmsSign(Doc* d, const Op& op, const std::string& data, std::string& 
     BIO* in = BIO_new_mem_buf(data.data(), int(data.size()));
     unsigned flags = CMS_DETACHED | CMS_BINARY | CMS_NOSMIMECAP;
     CMS_ContentInfo* cms = CMS_sign(nullptr, nullptr, op.signer->chain, nullptr, flags | CMS_PARTIAL);
-    CMS_SignerInfo* si = cms ? CMS_add1_signer(cms, op.signer->cert, op.signer->key, EVP_sha256(), flags) : nullptr;
-    bool good = si && (!op.sig.embedRevocationInfo || addRevocationInfo(d, si, *op.signer));
+    unsigned cades = op.sig.subFilter == "ETSI.CAdES.detached" ? CMS_CADES : 0;
+    CMS_SignerInfo* si =
+        cms ? CMS_add1_signer(cms, op.signer->cert, op.signer->key, EVP_sha256(), flags | cades) : nullptr;
+    bool good = si && (!op.sig.embedRevocationInfo || addRevocationInfo(d, si, *op.signer, op.sig));
     if (good && !CMS_final(cms, in, nullptr, flags))
         good = fail(d, E_SIGNATURE, "OpenSSL could not make the CMS signature");
     if (good && !op.sig.timeStampURL.empty())
@@ -744,6 +752,19 @@ static X509* signerCert(CMS_ContentInfo* cms)
             found = X509_dup(sk_X509_value(certs, i));
     sk_X509_pop_free(certs, X509_free);
     return found;
+}
+
+// The signer of a CMS signature (DER), with the chain its certificates give; null when it names none.
+static std::shared_ptr<Signer> cmsSigner(const std::string& der)
+{
+    CMS_ContentInfo* cms = parseCms(der);
+    auto signer = std::make_shared<Signer>();
+    signer->cert = signerCert(cms);
+    STACK_OF(X509)* certs = cms ? CMS_get1_certs(cms) : nullptr;
+    signer->chain = signer->cert ? buildChain(signer->cert, certs) : nullptr;
+    sk_X509_pop_free(certs, X509_free);
+    CMS_ContentInfo_free(cms);
+    return signer->cert ? signer : nullptr;
 }
 
 // The time-stamp token in a signature's unsigned attributes, if any.
@@ -848,7 +869,7 @@ static bool newField(Doc* d, Sig& s)
 // Records a new signature to be written by the next save; the certificate is chosen now.
 static BOOL32 addSigning(Doc* d, Sig* s, OpKind kind, int docMdp, bool needsSigner)
 {
-    if (!requireOpen(d))
+    if (!requireOpen(d, s))
         return 0;
     if (std::any_of(d->ops.begin(), d->ops.end(), writesSignature))
         return fail(d, E_UNSUPPORTED, "a signature is already waiting for the next save: save first");
@@ -858,7 +879,10 @@ static BOOL32 addSigning(Doc* d, Sig* s, OpKind kind, int docMdp, bool needsSign
     if (kind == OP_SIGN_FIELD ? !emptyFieldExists(d, s->fieldName) : !newField(d, op.sig))
         return 0;
     if (op.signer)
+    {
         describeSigner(op.signer->cert, op.sig);
+        op.sig.name = commonName(X509_get_subject_name(op.signer->cert));
+    }
     s->issuer = op.sig.issuer, s->serialNumber = op.sig.serialNumber, s->fingerprint = op.sig.fingerprint;
     s->fingerprintStr = op.sig.fingerprintStr, s->email = op.sig.email, s->fieldName = op.sig.fieldName;
     d->ops.push_back(op);
@@ -872,6 +896,7 @@ API BOOL32 PdfSecureAddSignature(void* handle, void* signature)
 
 API BOOL32 PdfSecureAddDocMDPSignature(void* handle, void* signature, int32_t accessPermissions)
 {
+    IF_NULL_RETURN(handle, 0);
     if (accessPermissions < 0 || accessPermissions > 3)
         return fail(doc(handle), E_ARGUMENT, "DocMDP access permissions must be 0, 1, 2 or 3");
     return addSigning(doc(handle), sig(signature), OP_SIGN, accessPermissions ? accessPermissions : 2, true);
@@ -890,7 +915,7 @@ API BOOL32 PdfSecureAddPreparedSignature(void* handle, void* signature)
 API BOOL32 PdfSecureAddSignatureField(void* handle, void* signature)
 {
     Doc* d = doc(handle);
-    if (!requireOpen(d))
+    if (!requireOpen(d, signature))
         return 0;
     if (!newField(d, *sig(signature)))
         return 0;
@@ -901,7 +926,7 @@ API BOOL32 PdfSecureAddSignatureField(void* handle, void* signature)
 API BOOL32 PdfSecureRemoveSignatureField(void* handle, void* signature)
 {
     Doc* d = doc(handle);
-    if (!requireOpen(d))
+    if (!requireOpen(d, signature))
         return 0;
     if (!emptyFieldExists(d, sig(signature)->fieldName))
         return 0;
@@ -939,7 +964,7 @@ API void* PdfSecureGetSignature(void* handle, int32_t index)
 API BOOL32 PdfSecureSignPreparedSignature(void* handle, void* signature)
 {
     Doc* d = doc(handle);
-    if (!requireOpen(d))
+    if (!requireOpen(d, signature))
         return 0;
     for (auto& f : signatureFields(*d->q))
     {
@@ -964,7 +989,7 @@ API BOOL32 PdfSecureValidateSignature(void* handle, void* signature)
 {
     Doc* d = doc(handle);
     Sig* s = sig(signature);
-    if (!requireOpen(d))
+    if (!requireOpen(d, s))
         return 0;
     long long* r = s->byteRange;
     if (!s->hasSignature || r[2] == 0)
@@ -1004,6 +1029,8 @@ void makeLegacyAppearances(QPDF& q)
 
 API BOOL32 PdfSecureAddTimeStampSignature(void* handle, void* signature)
 {
+    if (!requireOpen(doc(handle), signature))
+        return 0;
     if (sig(signature)->timeStampURL.empty())
         return fail(doc(handle), E_ARGUMENT, "no time-stamp server: TimeStampURL is not set");
     return addSigning(doc(handle), sig(signature), OP_TIMESTAMP, 0, false);
@@ -1013,16 +1040,10 @@ API BOOL32 PdfSecureAddTimeStampSignature(void* handle, void* signature)
 API BOOL32 PdfSecureAddValidationInformation(void* handle, void* signature)
 {
     Doc* d = doc(handle);
-    if (!requireOpen(d))
+    if (!requireOpen(d, signature))
         return 0;
-    CMS_ContentInfo* cms = parseCms(sig(signature)->contents);
-    auto signer = std::make_shared<Signer>();
-    signer->cert = signerCert(cms);
-    STACK_OF(X509)* certs = cms ? CMS_get1_certs(cms) : nullptr;
-    signer->chain = signer->cert ? buildChain(signer->cert, certs) : nullptr;
-    sk_X509_pop_free(certs, X509_free);
-    CMS_ContentInfo_free(cms);
-    if (!signer->cert)
+    std::shared_ptr<Signer> signer = cmsSigner(sig(signature)->contents);
+    if (!signer)
         return fail(d, E_SIGNATURE, "field " + sig(signature)->fieldName + " holds no signature with a certificate");
     if (!d->noDSS)
         d->ops.push_back({OP_VALIDATION_INFO, *sig(signature), 0, signer});

@@ -1,5 +1,4 @@
 // Stand-in for the native PdfSecureAPI library, which can't be had: the signature object's properties.
-// Contract: ../shared/NATIVE.md.
 #include "PdfSecureAPI.h"
 #include <cstring>
 
@@ -29,23 +28,26 @@ API void PdfSignatureDestroyObject(void* handle)
 #define GET_STRING(Name, field)                                                                                        \
     API const char16_t* PdfSignatureGet##Name##W(void* handle)                                                         \
     {                                                                                                                  \
+        IF_NULL_RETURN(handle, nullptr);                                                                               \
         return retString(sig(handle)->ret, sig(handle)->field);                                                        \
     }
 #define SET_STRING(Name, field)                                                                                        \
     API void PdfSignatureSet##Name##W(void* handle, const char16_t* value)                                             \
     {                                                                                                                  \
+        IF_NULL_RETURN(handle);                                                                                        \
         sig(handle)->field = utf8(value);                                                                              \
     }
 #define STRING(Name, field) GET_STRING(Name, field) SET_STRING(Name, field)
 #define GET_VALUE(Name, field, T)                                                                                      \
     API T PdfSignatureGet##Name(void* handle)                                                                          \
     {                                                                                                                  \
-        return sig(handle)->field;                                                                                     \
+        return handle ? sig(handle)->field : T();                                                                      \
     }
 #define VALUE(Name, field, T)                                                                                          \
     GET_VALUE(Name, field, T)                                                                                          \
     API void PdfSignatureSet##Name(void* handle, T value)                                                              \
     {                                                                                                                  \
+        IF_NULL_RETURN(handle);                                                                                        \
         sig(handle)->field = value;                                                                                    \
     }
 
@@ -63,31 +65,33 @@ GET_VALUE(DocMdpPermissions, docMdp, int32_t)
 
 API BOOL32 PdfSignatureGetEmbedRevocationInfo(void* handle)
 {
-    return sig(handle)->embedRevocationInfo;
+    return handle && sig(handle)->embedRevocationInfo;
 }
 
 API void PdfSignatureSetEmbedRevocationInfo(void* handle, BOOL32 value)
 {
+    IF_NULL_RETURN(handle);
     sig(handle)->embedRevocationInfo = value != 0;
 }
 
 API BOOL32 PdfSignatureGetDocumentHasBeenModified(void* handle)
 {
-    return sig(handle)->modified;
+    return handle && sig(handle)->modified;
 }
 
 API BOOL32 PdfSignatureGetHasSignature(void* handle)
 {
-    return sig(handle)->hasSignature;
+    return handle && sig(handle)->hasSignature;
 }
 
 API const PDFRect* PdfSignatureGetRect(void* handle)
 {
-    return sig(handle)->hasRect ? &sig(handle)->rect : nullptr;
+    return handle && sig(handle)->hasRect ? &sig(handle)->rect : nullptr;
 }
 
 API void PdfSignatureSetRect(void* handle, const PDFRect* rect)
 {
+    IF_NULL_RETURN(handle);
     sig(handle)->hasRect = rect != nullptr;
     sig(handle)->rect = rect ? *rect : PDFRect{0, 0, 0, 0};
 }
@@ -118,22 +122,26 @@ STRING(SignerFingerprintStr, fingerprintStr)
 
 API void PdfSignatureSetFont1Mem(void* handle, const uint8_t* ptr, size_t length)
 {
+    IF_NULL_RETURN(handle);
     sig(handle)->font1.assign(reinterpret_cast<const char*>(ptr), length);
 }
 
 API void PdfSignatureSetFont2Mem(void* handle, const uint8_t* ptr, size_t length)
 {
+    IF_NULL_RETURN(handle);
     sig(handle)->font2.assign(reinterpret_cast<const char*>(ptr), length);
 }
 
 API const PDFByteArray* PdfSignatureGetSignerFingerprint(void* handle)
 {
+    IF_NULL_RETURN(handle, nullptr);
     return bytesOf(sig(handle), sig(handle)->fingerprint);
 }
 
 // The fingerprint selects the signer's certificate, like SignerFingerprintStr. Returns the number of bytes taken.
 API uint32_t PdfSignatureSetSignerFingerprint(void* handle, const uint8_t* ptr, size_t size)
 {
+    IF_NULL_RETURN(handle, 0);
     sig(handle)->fingerprint.assign(reinterpret_cast<const char*>(ptr), size);
     sig(handle)->fingerprintStr = hexString(sig(handle)->fingerprint);
     return uint32_t(size);
@@ -141,11 +149,13 @@ API uint32_t PdfSignatureSetSignerFingerprint(void* handle, const uint8_t* ptr, 
 
 API const PDFByteArray* PdfSignatureGetTimeStampFingerprint(void* handle)
 {
+    IF_NULL_RETURN(handle, nullptr);
     return bytesOf(sig(handle), sig(handle)->timeStampFingerprint);
 }
 
 API size_t PdfSignatureGetContents(void* handle, uint8_t* buffer, size_t length)
 {
+    IF_NULL_RETURN(handle, 0);
     const std::string& contents = sig(handle)->contents;
     if (buffer)
         memcpy(buffer, contents.data(), std::min(length, contents.size()));

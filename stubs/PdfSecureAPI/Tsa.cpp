@@ -1,5 +1,5 @@
 // Stand-in for the native PdfSecureAPI library, which can't be had: RFC 3161 time stamps and revocation information
-// (CRLs), fetched over HTTP with libcurl and read and made with OpenSSL. Contract: ../shared/NATIVE.md.
+// (CRLs), fetched over HTTP with libcurl and read and made with OpenSSL.
 #include "PdfSecureAPI.h"
 #include <curl/curl.h>
 #include <openssl/cms.h>
@@ -14,7 +14,8 @@ static size_t collect(char* data, size_t size, size_t n, void* out)
     return size * n;
 }
 
-// GET (empty body) or POST of a time-stamp query; the response body, or an error message in `error`.
+// GET (empty body) or POST of a time-stamp query, through the signature's proxy; the response body, or an error
+// message in `error`.
 static bool http(const std::string& url, const std::string& body, const Sig* s, std::string& response,
                  std::string& error)
 {
@@ -30,7 +31,7 @@ static bool http(const std::string& url, const std::string& body, const Sig* s, 
         curl_easy_setopt(curl, CURLOPT_POSTFIELDSIZE, long(body.size()));
         curl_easy_setopt(curl, CURLOPT_HTTPHEADER, headers);
     }
-    if (s && !s->timeStampCredentials.empty())
+    if (s && !body.empty() && !s->timeStampCredentials.empty())
         curl_easy_setopt(curl, CURLOPT_USERPWD, s->timeStampCredentials.c_str());
     if (s && !s->proxyURL.empty())
         curl_easy_setopt(curl, CURLOPT_PROXY, s->proxyURL.c_str());
@@ -109,10 +110,10 @@ bool verifyTimeStampToken(const std::string& token, const std::string& data)
     return valid;
 }
 
-// The CRLs (DER) of the signer's certificate and its chain, fetched from their distribution points.
-std::vector<std::string> chainCrls(const Signer& signer)
+// The CRLs (DER) of the signer's certificate and its chain, fetched from their distribution points through the
+// proxy of s; false, with the error set, when one can't be fetched.
+bool chainCrls(Doc* d, const Signer& signer, const Sig& s, std::vector<std::string>& crls)
 {
-    std::vector<std::string> crls;
     for (int i = -1; i < sk_X509_num(signer.chain); ++i)
     {
         X509* cert = i < 0 ? signer.cert : sk_X509_value(signer.chain, i);
@@ -124,15 +125,20 @@ std::vector<std::string> chainCrls(const Signer& signer)
             {
                 GENERAL_NAME* gn = sk_GENERAL_NAME_value(dp->name.fullname, k);
                 std::string crl, error;
-                if (gn->type == GEN_URI &&
-                    http(reinterpret_cast<char*>(gn->d.uniformResourceIdentifier->data), "", nullptr, crl, error) &&
-                    std::find(crls.begin(), crls.end(), crl) == crls.end())
+                if (gn->type != GEN_URI)
+                    continue;
+                if (!http(reinterpret_cast<char*>(gn->d.uniformResourceIdentifier->data), "", &s, crl, error))
+                {
+                    sk_DIST_POINT_pop_free(points, DIST_POINT_free);
+                    return fail(d, E_NETWORK, "the CRL could not be fetched: " + error);
+                }
+                if (std::find(crls.begin(), crls.end(), crl) == crls.end())
                     crls.push_back(crl);
             }
         }
         sk_DIST_POINT_pop_free(points, DIST_POINT_free);
     }
-    return crls;
+    return true;
 }
 
 static std::string derLength(size_t n)
@@ -144,13 +150,16 @@ static std::string derLength(size_t n)
 }
 
 // Signed attribute adbe-revocationInfoArchival: SEQUENCE { [0] EXPLICIT SEQUENCE OF CertificateList }.
-bool addRevocationInfo(Doc* d, CMS_SignerInfo* si, const Signer& signer)
+bool addRevocationInfo(Doc* d, CMS_SignerInfo* si, const Signer& signer, const Sig& s)
 {
     std::string list;
-    for (auto& crl : chainCrls(signer))
+    std::vector<std::string> crls;
+    if (!chainCrls(d, signer, s, crls))
+        return false;
+    for (auto& crl : crls)
         list += crl;
     if (list.empty())
-        return fail(d, E_NETWORK, "no CRL of the signer's chain could be fetched from its distribution points");
+        return fail(d, E_NETWORK, "the signer's chain names no CRL distribution point");
     std::string seq = "\x30" + derLength(list.size()) + list;
     std::string tagged = "\xA0" + derLength(seq.size()) + seq;
     std::string value = "\x30" + derLength(tagged.size()) + tagged;

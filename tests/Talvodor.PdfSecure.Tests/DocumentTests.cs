@@ -9,7 +9,7 @@ namespace Talvodor.PdfSecure.Tests
 /** XMP metadata, revisions, stamps and the saver options. */
 public class DocumentTests
 {
-    private static readonly byte[] Plain = TestPdf.Make(2, "Doc");
+    private static readonly byte[] Plain = TestPdf.Make(2, "Doc %%EOF");
     private const string Xmp = "<?xpacket begin=\"\"?><x:xmpmeta xmlns:x=\"adobe:ns:meta/\"/><?xpacket end=\"w\"?>";
 
     private static byte[] Save(Secure secure)
@@ -77,19 +77,16 @@ public class DocumentTests
     }
 
     [Fact]
-    public void WithoutForceOptionsASaveRewritesAndAnEncryptedOneCantBeIncremental()
+    public void WithoutForceOptionsASaveRewritesAndAnIncrementalOneCantEncrypt()
     {
         using (Secure secure = TestPdf.Open(Plain))
         {
             Assert.Equal(1, TestPdf.Open(Save(secure)).RevisionCount);
             Assert.NotEqual(Plain, Save(secure).Take(Plain.Length).ToArray());
-            Assert.True(secure.SaveInMemory("user", "", PDFPermission.All, 128, "", ""));
-            using (Secure encrypted = TestPdf.Open(secure.GetPdf(), "user"))
-            {
-                encrypted.ForceIncrementalUpdate = true;
-                Assert.False(encrypted.SaveInMemory("", "", PDFPermission.All, 0, "", ""));
-                Assert.Equal(PDFErrorCode.NotSupported, encrypted.ErrorCode);
-            }
+            secure.ForceIncrementalUpdate = true;
+            Assert.Equal(Plain, Save(secure));
+            Assert.False(secure.SaveInMemory("user", "", PDFPermission.All, 128, "", ""));
+            Assert.Equal(PDFErrorCode.NotSupported, secure.ErrorCode);
         }
     }
 

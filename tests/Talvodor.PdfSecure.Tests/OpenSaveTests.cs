@@ -18,6 +18,28 @@ public class OpenSaveTests
         Assert.False(Secure.LicenseIsValid);
         Assert.False(Secure.GetLicenseIsValid());
         Assert.Contains("qpdf", Secure.ProductVersion);
+        using (Secure secure = new Secure())
+        {
+            Assert.True(secure.OpenMem(TestPdf.Make(10, "Ten"), ""));
+            Assert.False(secure.OpenMem(TestPdf.Make(11, "Eleven"), ""));
+            Assert.Equal(PDFErrorCode.LicenseError, secure.ErrorCode);
+            Assert.Contains("demo mode: memory has 11 pages, more than the 10", secure.ErrorMessage);
+        }
+    }
+
+    [Fact]
+    public void CallsAfterDisposeDoNothing()
+    {
+        Secure secure = TestPdf.Open(Plain);
+        Signature signature = new Signature { Name = "Alice Signer" };
+        signature.Dispose();
+        Assert.False(secure.AddSignature(signature));
+        Assert.Null(secure.ErrorMessage);
+        secure.Dispose();
+        Assert.Equal((0, 0, false), (secure.PageCount, secure.RevisionCount, secure.Open("/nonexistent.pdf", "")));
+        Assert.Null(secure.GetSignature(0));
+        signature.Name = "Bob Signer";
+        Assert.Equal((null, 0, false), (signature.Name, signature.PageNo, signature.HasSignature));
     }
 
     [Fact]
@@ -46,6 +68,11 @@ public class OpenSaveTests
     {
         using (Secure secure = new Secure())
         {
+            Assert.True(secure.OpenMem(Plain, ""));
+            MemoryStream closed = new MemoryStream(Plain);
+            closed.Dispose();
+            Assert.False(secure.OpenStream(closed, ""));
+            Assert.Equal(0, secure.PageCount);
             Assert.False(secure.Open("/nonexistent/missing.pdf", ""));
             Assert.Equal(PDFErrorCode.FileNotFound, secure.ErrorCode);
             Assert.Contains("missing.pdf", secure.ErrorMessage);

@@ -33,7 +33,9 @@ public class SessionTests
     private static void SignsAs(Secure secure, Signature signature, string commonName)
     {
         Assert.True(secure.AddSignature(signature), secure.ErrorMessage);
-        string check = SignatureTests.PdfSig(SignatureTests.Save(secure));
+        byte[] signed = SignatureTests.Save(secure);
+        string check = SignatureTests.PdfSig(signed);
+        Assert.Equal(commonName, TestPdf.Open(signed).GetSignature(0).Name);
         Assert.Contains("Signer Certificate Common Name: " + commonName, check);
         Assert.Contains("Signature is Valid.", check);
     }
@@ -56,6 +58,16 @@ public class SessionTests
             Assert.False(secure.SetSessionPropertyString("NoSuchCommand", "x"));
             Assert.False(secure.SetSessionPropertyBytes("NoSuchProperty", new byte[] { 1 }));
             SignsAs(secure, new Signature { Name = "Test TSA" }, "Test TSA");
+            Assert.False(secure.AddSignature(new Signature { Name = "Carol Key" }));
+            Assert.Equal(PDFErrorCode.CertificateNotFound, secure.ErrorCode);
+            Assert.Contains("Carol Key", secure.ErrorMessage);
+            for (int i = 1; i < 10; i++)
+            {
+                Assert.True(secure.AddSignature(new Signature { Name = "Test TSA" }) && secure.SaveInMemory("", "", PDFPermission.All, 0, "", ""));
+            }
+            Assert.False(secure.AddSignature(new Signature { Name = "Test TSA" }));
+            Assert.Equal(PDFErrorCode.LicenseError, secure.ErrorCode);
+            Assert.Contains("demo mode: a session makes at most 10 signatures", secure.ErrorMessage);
 
             Assert.True(secure.EndSession());
             Assert.False(secure.TestSession());

@@ -36,7 +36,7 @@ public class SignatureTests
             signature.Rect = new PDFRect(50, 50, 250, 110);
             signature.PageNo = 2;
             signature.Date = "2026-03-04 05:06:07Z";
-            signature.Text2 = "Approved";
+            signature.Text2 = "Approved – 5 €";
             signature.FillColor = 0xEEEEFF;
             signature.SetFont2Mem(System.IO.File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"));
             string jpeg = TestPdf.TempFile("image");
@@ -54,7 +54,7 @@ public class SignatureTests
             string file = TestPdf.TempFile("visible.pdf", signed);
             string text = TestPdf.Run("pdftotext", "-f", "2", "-l", "2", file, "-");
             Assert.Contains("Alice Signer", text);
-            Assert.Contains("Approved", text);
+            Assert.Contains("Approved – 5 €", text);
             Assert.Contains("jpeg", TestPdf.Run("pdfimages", "-list", file));
             Assert.Matches("EmbeddedFont +TrueType +WinAnsi +yes", TestPdf.Run("pdffonts", file));
 
@@ -97,6 +97,7 @@ public class SignatureTests
         using (Secure secure = TestPdf.Open(first))
         using (Signature signature = NewSignature("Alice Signer"))
         {
+            signature.SubFilter = "ETSI.CAdES.detached";
             Assert.True(secure.AddSignature(signature));
             Assert.False(secure.AddSignature(signature));
             byte[] second = Save(secure);
@@ -108,6 +109,8 @@ public class SignatureTests
                 Assert.Equal(2, reader.RevisionCount);
                 Assert.Equal(PDFRect.None, reader.GetSignature(0).Rect);
                 Assert.Equal(new[] { 1, 2 }, new[] { reader.GetSignature(0).Revision, reader.GetSignature(1).Revision });
+                Assert.Contains("signingCertificateV2", TestPdf.Run("openssl", "cms", "-cmsout", "-print", "-inform", "DER",
+                    "-in", TestPdf.TempFile("cades.p7s", reader.GetSignature(1).Contents)));
             }
             second[first.Length - 200] ^= 1;
             using (Secure reader = TestPdf.Open(second))
@@ -127,15 +130,19 @@ public class SignatureTests
         {
             Signature alice = NewSignature("Alice Signer");
             Assert.True(secure.AddSignature(alice));
-            Signature bySerial = new Signature { SerialNumber = alice.SerialNumber.ToLower() };
-            Assert.True(TestPdf.Open(Plain).AddSignature(bySerial));
+            Signature bySerial = new Signature { SerialNumber = alice.SerialNumber.ToLower(), Rect = new PDFRect(50, 50, 250, 110) };
+            Secure other = TestPdf.Open(Plain);
+            Assert.True(other.AddSignature(bySerial));
             Assert.Equal(alice.SignerFingerprintStr, bySerial.SignerFingerprintStr);
+            byte[] signed = Save(other);
+            Assert.Equal("Alice Signer", TestPdf.Open(signed).GetSignature(0).Name);
+            Assert.Contains("Alice Signer", TestPdf.Run("pdftotext", TestPdf.TempFile("serial.pdf", signed), "-"));
             Signature carol = new Signature { StoreLocation = 2, Store = "MY", Issuer = "PdfSecure Test CA" };
             Assert.True(TestPdf.Open(Plain).AddSignature(carol));
             Assert.Equal("carol@example.com", carol.Email);
 
             Signature none = new Signature { Name = "Alice Signer", SignerFingerprintStr = carol.SignerFingerprintStr };
-            Secure other = TestPdf.Open(Plain);
+            other = TestPdf.Open(Plain);
             Assert.False(other.AddSignature(none));
             Assert.Equal(PDFErrorCode.CertificateNotFound, other.ErrorCode);
             Assert.Contains("matches", other.ErrorMessage);
@@ -243,17 +250,21 @@ public class SignatureTests
     }
 
     [Fact]
-    public void AnEncryptedUnsignedDocumentIsSignedInTheSameSave()
+    public void AnEncryptedDocumentIsSignedInTheSameSaveAndThenIncrementallyInItsOwnEncryption()
     {
         using (Secure secure = TestPdf.Open(Plain))
         {
             Assert.True(secure.AddSignature(NewSignature("Alice Signer")));
             Assert.True(secure.SaveInMemory("user", "owner", PDFPermission.Print, 128, "", ""), secure.ErrorMessage);
+            Assert.True(secure.OpenMem(secure.GetPdf(), "user"));
+            Assert.True(secure.AddSignature(NewSignature("Bob Signer")));
+            Assert.True(secure.SaveInMemory("other", "", PDFPermission.All, 40, "", ""), secure.ErrorMessage);
             byte[] signed = secure.GetPdf();
-            Assert.Contains("Signature is Valid.", PdfSig(signed, "-upw", "user"));
-            using (Secure reader = TestPdf.Open(signed, "user"))
+            Assert.Equal(2, PdfSig(signed, "-upw", "user").Split("Signature is Valid.").Length - 1);
+            using (Secure reader = TestPdf.Open(signed, "owner"))
             {
-                Assert.True(reader.ValidateSignature(reader.GetSignature(0)));
+                Assert.Equal(("Bob Signer", 2), (reader.GetSignature(1).Name, reader.RevisionCount));
+                Assert.True(reader.ValidateSignature(reader.GetSignature(0)) && reader.ValidateSignature(reader.GetSignature(1)));
             }
         }
     }

@@ -45,7 +45,8 @@ public class TimeStampTests : IClassFixture<TsaServer>
 {
     private readonly TsaServer tsa;
     private static readonly byte[] Plain = TestPdf.Make(1, "Stamp me");
-    private static readonly byte[] TsaFingerprint = new X509Certificate2(CertStore.Ca("Test TSA.crt")).GetCertHash();
+    private static readonly X509Certificate2 Tsa = new X509Certificate2(CertStore.Ca("Test TSA.crt"));
+    private static readonly byte[] TsaFingerprint = Tsa.GetCertHash();
 
     public TimeStampTests(TsaServer tsa)
     {
@@ -76,6 +77,9 @@ public class TimeStampTests : IClassFixture<TsaServer>
             Assert.True(secure.AddTimeStampSignature(new Signature { TimeStampURL = tsa.Url, TimeStampCredentials = "tsa:secret" }));
             byte[] stamped = SignatureTests.Save(secure);
             Assert.Contains("Signer Certificate Common Name: Test TSA", SignatureTests.PdfSig(stamped));
+            string uncompressed = TestPdf.TempFile("uncompressed.pdf");
+            TestPdf.Run("qpdf", "--stream-data=uncompress", TestPdf.TempFile("stamped.pdf", stamped), uncompressed);
+            Assert.True(Contains(File.ReadAllBytes(uncompressed), Tsa.RawData));
             using (Secure reader = TestPdf.Open(stamped))
             using (Signature read = reader.GetSignature(0))
             {
@@ -138,9 +142,18 @@ public class TimeStampTests : IClassFixture<TsaServer>
                 byte[] saved = SignatureTests.Save(secure);
                 Assert.Equal(!noDss, Encoding.Latin1.GetString(saved).Contains("/CRLs"));
                 Assert.Equal(!noDss, Contains(saved, File.ReadAllBytes(CertStore.Ca("ca.crl"))));
-                Assert.Equal(2, TestPdf.Open(saved).RevisionCount);
+                Assert.Equal(noDss ? 1 : 2, TestPdf.Open(saved).RevisionCount);
                 Assert.Contains("Signature is Valid.", SignatureTests.PdfSig(saved));
             }
+        }
+        using (Secure secure = TestPdf.Open(signed))
+        {
+            Signature read = secure.GetSignature(0);
+            read.ProxyURL = "http://127.0.0.1:1/";
+            Assert.True(secure.AddValidationInformation(read));
+            Assert.False(secure.SaveInMemory("", "", PDFPermission.All, 0, "", ""));
+            Assert.Equal(PDFErrorCode.NetworkError, secure.ErrorCode);
+            Assert.Contains("/ca.crl", secure.ErrorMessage);
         }
     }
 }
