@@ -682,6 +682,7 @@ static bool saveDocument(Doc* d, const char16_t* userPwd, const char16_t* ownerP
 {
     if (!requireOpen(d))
         return false;
+    d->out.clear(); // a failed save leaves no document behind, not even the last one saved
     std::string user = utf8(userPwd), owner = utf8(ownerPwd);
     bool encrypt = !user.empty() || !owner.empty() || d->forceEncryption;
     bool prepared = !d->ops.empty() && d->ops.front().kind == OP_SIGN_PREPARED;

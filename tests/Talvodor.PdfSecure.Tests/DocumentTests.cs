@@ -87,6 +87,7 @@ public class DocumentTests
             Assert.Equal(Plain, Save(secure));
             Assert.False(secure.SaveInMemory("user", "", PDFPermission.All, 128, "", ""));
             Assert.Equal(PDFErrorCode.NotSupported, secure.ErrorCode);
+            Assert.Null(secure.GetPdf());
         }
     }
 
