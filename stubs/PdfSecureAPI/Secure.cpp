@@ -579,17 +579,17 @@ static std::string encryptData(QPDF& q, QPDFObjGen og, const std::string& data, 
         return rc4(key, data);
     unsigned char iv[16];
     RAND_bytes(iv, sizeof(iv));
-    std::string out(reinterpret_cast<char*>(iv), 16);
-    out.resize(16 + data.size() + 16);
+    std::string out(reinterpret_cast<char*>(iv), sizeof(iv));
+    out.resize(sizeof(iv) + data.size() + sizeof(iv));
     EVP_CIPHER_CTX* ctx = EVP_CIPHER_CTX_new();
     int n = 0, last = 0;
     EVP_EncryptInit_ex(ctx, key.size() == 32 ? EVP_aes_256_cbc() : EVP_aes_128_cbc(), nullptr,
                        reinterpret_cast<const unsigned char*>(key.data()), iv);
-    EVP_EncryptUpdate(ctx, reinterpret_cast<unsigned char*>(&out[16]), &n,
+    EVP_EncryptUpdate(ctx, reinterpret_cast<unsigned char*>(&out[sizeof(iv)]), &n,
                       reinterpret_cast<const unsigned char*>(data.data()), int(data.size()));
-    EVP_EncryptFinal_ex(ctx, reinterpret_cast<unsigned char*>(&out[16 + n]), &last);
+    EVP_EncryptFinal_ex(ctx, reinterpret_cast<unsigned char*>(&out[sizeof(iv) + n]), &last);
     EVP_CIPHER_CTX_free(ctx);
-    out.resize(16 + n + last);
+    out.resize(sizeof(iv) + n + last);
     return out;
 }
 

@@ -7,6 +7,7 @@
 #include <openssl/engine.h>
 #include <algorithm>
 #include <dlfcn.h>
+#include <iterator>
 
 struct Session
 {
@@ -58,7 +59,7 @@ static std::vector<std::string> tokenObjects(CK_FUNCTION_LIST* f, CK_SESSION_HAN
     CK_ULONG count = 0;
     if (f->C_FindObjectsInit(h, &match, 1) != CKR_OK)
         return {};
-    f->C_FindObjects(h, objects, 64, &count);
+    f->C_FindObjects(h, objects, std::size(objects), &count);
     f->C_FindObjectsFinal(h);
     std::vector<std::string> values;
     for (CK_ULONG i = 0; i < count; ++i)

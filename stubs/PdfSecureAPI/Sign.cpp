@@ -654,7 +654,7 @@ static std::string sha256(const std::string& data)
 {
     unsigned char md[32];
     EVP_Digest(data.data(), data.size(), md, nullptr, EVP_sha256(), nullptr);
-    return std::string(reinterpret_cast<char*>(md), 32);
+    return std::string(reinterpret_cast<char*>(md), sizeof(md));
 }
 
 static bool cmsSign(Doc* d, const Op& op, const std::string& data, std::string& out)

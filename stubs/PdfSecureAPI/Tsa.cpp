@@ -102,7 +102,7 @@ bool verifyTimeStampToken(const std::string& token, const std::string& data)
         ASN1_OCTET_STRING* stamped = info ? TS_MSG_IMPRINT_get_msg(TS_TST_INFO_get_msg_imprint(info)) : nullptr;
         unsigned char md[32];
         EVP_Digest(data.data(), data.size(), md, nullptr, EVP_sha256(), nullptr);
-        valid = stamped && stamped->length == 32 && memcmp(stamped->data, md, 32) == 0;
+        valid = stamped && stamped->length == sizeof(md) && memcmp(stamped->data, md, sizeof(md)) == 0;
         TS_TST_INFO_free(info);
     }
     BIO_free(out);
