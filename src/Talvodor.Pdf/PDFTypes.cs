@@ -89,7 +89,7 @@ public struct PDFRect
 
     public override bool Equals(object obj)
     {
-        return obj is PDFRect && this == (PDFRect)obj;
+        return obj is PDFRect other && this == other;
     }
 
     public override int GetHashCode()
