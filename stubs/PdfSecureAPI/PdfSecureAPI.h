@@ -144,6 +144,7 @@ bool readFile(const std::string& name, std::string& out, bool noCache);
 bool readStream(TPDFStreamDescriptor* sd, std::string& out);
 std::shared_ptr<QPDF> loadPdf(const std::string& bytes, const std::string& password, const std::string& name);
 std::string hexString(const std::string& bytes);
+std::string sha256(const std::string& data);
 
 // signatures (Sign.cpp)
 struct SigField

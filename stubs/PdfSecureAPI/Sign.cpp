@@ -650,7 +650,7 @@ bool applySignatureOps(Doc* d, QPDF& q, std::vector<QPDFObjectHandle>& newSigs)
 
 bool addRevocationInfo(Doc* d, CMS_SignerInfo* si, const Signer& signer, const Sig& s);
 
-static std::string sha256(const std::string& data)
+std::string sha256(const std::string& data)
 {
     unsigned char md[32];
     EVP_Digest(data.data(), data.size(), md, nullptr, EVP_sha256(), nullptr);

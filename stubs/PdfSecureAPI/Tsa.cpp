@@ -100,9 +100,8 @@ bool verifyTimeStampToken(const std::string& token, const std::string& data)
     {
         TS_TST_INFO* info = d2i_TS_TST_INFO_bio(out, nullptr);
         ASN1_OCTET_STRING* stamped = info ? TS_MSG_IMPRINT_get_msg(TS_TST_INFO_get_msg_imprint(info)) : nullptr;
-        unsigned char md[32];
-        EVP_Digest(data.data(), data.size(), md, nullptr, EVP_sha256(), nullptr);
-        valid = stamped && stamped->length == sizeof(md) && memcmp(stamped->data, md, sizeof(md)) == 0;
+        std::string md = sha256(data);
+        valid = stamped && size_t(stamped->length) == md.size() && memcmp(stamped->data, md.data(), md.size()) == 0;
         TS_TST_INFO_free(info);
     }
     BIO_free(out);
